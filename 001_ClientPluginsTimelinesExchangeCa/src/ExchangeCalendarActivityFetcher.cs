@@ -1,0 +1,47 @@
+using System.Collections.Generic;
+using System.Linq;
+using Oblatix.ManicTime.Client.Plugins;
+using Oblatix.ManicTime.Common.Servers.Repositories;
+using Oblatix.ManicTime.Plugins;
+using Oblatix.ManicTime.Plugins.Activities;
+using Oblatix.ManicTime.Plugins.Groups;
+using Oblatix.ManicTime.Plugins.Timelines;
+using Oblatix.ManicTime.Shared.AppSettings;
+
+namespace ClientPlugins.Timelines.ExchangeCalendar
+{
+    /// <summary>
+    /// Supplies calendar events as activities for a timeline, reading them through the calendar
+    /// service with the injected credentials and settings.
+    /// </summary>
+    public class ExchangeCalendarActivityFetcher : IActivityFetcher
+    {
+        private readonly ITimelineEntityFactory _timelineEntityFactory;
+        private readonly Office365Credentials _credentials;
+        private readonly Office365CalendarService _office365CalenderService;
+        private readonly IPE _iIpe;
+        private readonly GlobalAppSettings _globalAppSettings;
+
+        public ExchangeCalendarActivityFetcher(ITimelineEntityFactory timelineEntityFactory, Office365Credentials credentials, Office365CalendarService office365CalenderService, IPE iIpe, GlobalAppSettings globalAppSettings)
+        {
+            _timelineEntityFactory = timelineEntityFactory;
+            _credentials = credentials;
+            _office365CalenderService = office365CalenderService;
+            _iIpe = iIpe;
+            _globalAppSettings = globalAppSettings;
+        }
+
+        public IEnumerable<Activity> Enumerate(Timeline timeline, int startDate, int endDate, string query, bool matchAdditionalData)
+        {
+            // The query and matchAdditionalData arguments are not passed on; the service always
+            // receives an empty string, so every event in the range is returned. Results are
+            // sorted by EndTime before being yielded.
+            foreach (var exchangeEvent in _office365CalenderService.GetCalendarEvents(timeline, () => _timelineEntityFactory.Create<Group>(timeline), () => _timelineEntityFactory.Create<Activity>(timeline), _credentials, startDate, endDate, string.Empty, _iIpe, _globalAppSettings).OrderBy(a => a.EndTime))
+            {
+                // Sorting forces the whole list to be fetched on the first MoveNext, so
+                // enumeration cost is paid up front.
+                yield return exchangeEvent;
+            }
+        }
+    }
+}

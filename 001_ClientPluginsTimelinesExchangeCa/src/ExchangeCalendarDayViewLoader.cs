@@ -1,0 +1,71 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Oblatix.ManicTime.Client.Views.DayView;
+using Oblatix.ManicTime.Common.Servers.Repositories;
+using Oblatix.ManicTime.Plugins;
+using Oblatix.ManicTime.Plugins.Activities;
+using Oblatix.ManicTime.Plugins.Folders;
+using Oblatix.ManicTime.Plugins.Groups;
+using Oblatix.ManicTime.Plugins.Timelines;
+using Oblatix.ManicTime.Shared.AppSettings;
+using Oblatix.ManicTime.Shared.Helpers;
+using Oblatix.ManicTime.Shared.Time;
+
+namespace ClientPlugins.Timelines.ExchangeCalendar
+{
+    public class ExchangeCalendarDayViewLoader : IDayViewLoader
+    {
+        private readonly ITimelineEntityFactory _timelineEntityFactory;
+        private readonly Office365Credentials _credentials;
+        private readonly Office365CalendarService _office365CalenderService;
+        private readonly IPE _iIpe;
+        private readonly GlobalAppSettings _globalAppSettings;
+
+        public ExchangeCalendarDayViewLoader(ITimelineEntityFactory timelineEntityFactory, Office365Credentials credentials, Office365CalendarService office365CalenderService, IPE iIpe, GlobalAppSettings globalAppSettings)
+        {
+            _timelineEntityFactory = timelineEntityFactory;
+            _credentials = credentials;
+            _office365CalenderService = office365CalenderService;
+            _iIpe = iIpe;
+            _globalAppSettings = globalAppSettings;
+        }
+
+        /// <summary>
+        /// Work runs on a queued background thread, so onLoadComplete is invoked off the caller's
+        /// thread.
+        /// </summary>
+        public void BeginLoad(Dictionary<Timeline, object> timelinesWithTimestamps, DateTime fromLocalTime, DateTime toLocalTime, Action<Dictionary<Timeline, DayViewLoadResult>, Exception> onLoadComplete)
+        {
+            ThreadHelper.QueueUserWorkItem(() =>
+            {
+                // With no timelines the callback still fires, with an empty dictionary.
+                if (timelinesWithTimestamps.Count == 0)
+                {
+                    onLoadComplete(timelinesWithTimestamps.Keys.ToDictionary(a => a, a => (DayViewLoadResult)null), null);
+                    return;
+                }
+
+                // Each pass returns from the method or completes it after a single callback, so
+                // only the first key's events are fetched. The result is then applied to every
+                // timeline.
+                foreach (var timeline in timelinesWithTimestamps.Keys)
+                {
+                    // Both bounds are rounded to the start of their day, so a range within one day
+                    // gives equal start and end values.
+                    var activities = _office365CalenderService.GetCalendarEvents(timeline, () => _timelineEntityFactory.Create<Group>(timeline), () => _timelineEntityFactory.Create<Activity>(timeline), _credentials, (int) TimeHelper.ToStartTime(fromLocalTime.AsDayId()), (int) TimeHelper.ToStartTime(toLocalTime.AsDayId()), string.Empty, _iIpe, _globalAppSettings);
+                    if (activities == null || activities.Count == 0)
+                    {
+                        // A null or empty result reports null for every timeline rather than an
+                        // empty DayViewLoadResult.
+                        onLoadComplete(timelinesWithTimestamps.Keys.ToDictionary(a => a, a => (DayViewLoadResult)null), null);
+                        return;
+                    }
+                    // One array is shared by all timelines' results.
+                    var activityArray = activities.ToArray();
+                    onLoadComplete(timelinesWithTimestamps.Keys.ToDictionary(a => a, _ => new DayViewLoadResult(activityArray, new Folder[0], null)), null);
+                }
+            });
+        }
+    }
+}

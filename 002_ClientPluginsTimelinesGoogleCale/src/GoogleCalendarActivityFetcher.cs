@@ -1,0 +1,60 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Oblatix.ManicTime.Client.Plugins;
+using Oblatix.ManicTime.Common;
+using Oblatix.ManicTime.Plugins;
+using Oblatix.ManicTime.Plugins.Activities;
+using Oblatix.ManicTime.Plugins.Groups;
+using Oblatix.ManicTime.Plugins.Timelines;
+using Oblatix.ManicTime.Shared.AppSettings;
+using Oblatix.ManicTime.Shared.DayStartShifting;
+using Oblatix.ManicTime.Shared.Time;
+
+#nullable enable
+namespace ClientPlugins.Timelines.GoogleCalendar;
+
+/// <summary>
+/// Yields activities for a day-number range, newest day first, each day's activities ordered by end
+/// time, latest first.
+/// </summary>
+public class GoogleCalendarActivityFetcher : IActivityFetcher
+{
+  private readonly ITimelineEntityFactory timelineEntityFactory;
+
+  private readonly GoogleCalendarImporter googleCalendarImporter;
+
+  private readonly GlobalAppSettings globalAppSettings;
+
+  public GoogleCalendarActivityFetcher(
+    ITimelineEntityFactory timelineEntityFactory,
+    GoogleCalendarImporter googleCalendarImporter,
+    GlobalAppSettings globalAppSettings)
+  {
+    this.timelineEntityFactory = timelineEntityFactory;
+    this.googleCalendarImporter = googleCalendarImporter;
+    this.globalAppSettings = globalAppSettings;
+  }
+
+  public IEnumerable<Activity> Enumerate(
+    Timeline timeline,
+    int startDate,
+    int endDate,
+    string query,
+    bool matchAdditionalData)
+  {
+    // The shift is read once per call, so every day in the range uses the same day start even if
+    // the setting changes while enumerating.
+    DayStartShift shift = this.globalAppSettings.GetSnapshot(null, false).GetDayStartShift();
+    // Walks from endDate down to startDate inclusive; if startDate is greater than endDate nothing
+    // is yielded.
+    for (int day = endDate; day >= startDate; --day)
+    {
+      // Each day spans from its shifted start to the next day's shifted start, so events are
+      // fetched per day and sorted only within that day.
+      IOrderedEnumerable<Activity> source = this.googleCalendarImporter.GetEvents(((GoogleCalendarTimeline) timeline).TimelineKey, (Func<Group>) (() => this.timelineEntityFactory.Create<Group>(timeline)), (Func<Activity>) (() => this.timelineEntityFactory.Create<Activity>(timeline)), ((GoogleCalendarTimeline) timeline).CalendarsToShow, WindowsDayStartShiftHelper.AsStartDateTime(day, (TimeSpan) shift), WindowsDayStartShiftHelper.AsStartDateTime(day + 1, (TimeSpan) shift)).OrderByDescending<Activity, DateTimeOffset>((Func<Activity, DateTimeOffset>) (a => a.EndTime));
+      foreach (Activity activity in (IEnumerable<Activity>) source)
+        yield return activity;
+    }
+  }
+}

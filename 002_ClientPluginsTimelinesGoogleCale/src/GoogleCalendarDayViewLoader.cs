@@ -1,0 +1,76 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Oblatix.ManicTime.Client.Views.DayView;
+using Oblatix.ManicTime.Plugins;
+using Oblatix.ManicTime.Plugins.Activities;
+using Oblatix.ManicTime.Plugins.Folders;
+using Oblatix.ManicTime.Plugins.Groups;
+using Oblatix.ManicTime.Plugins.Timelines;
+using Oblatix.ManicTime.Shared.Helpers;
+
+#nullable enable
+namespace ClientPlugins.Timelines.GoogleCalendar;
+
+/// <summary>
+/// Loads day-view events on a worker thread and reports each timeline separately through
+/// onLoadComplete.
+/// </summary>
+public class GoogleCalendarDayViewLoader : IDayViewLoader
+{
+  private readonly ITimelineEntityFactory timelineEntityFactory;
+
+  private readonly GoogleCalendarImporter googleCalendarImporter;
+
+  public GoogleCalendarDayViewLoader(
+    ITimelineEntityFactory timelineEntityFactory,
+    GoogleCalendarImporter googleCalendarImporter)
+  {
+    this.timelineEntityFactory = timelineEntityFactory;
+    this.googleCalendarImporter = googleCalendarImporter;
+  }
+
+  public void BeginLoad(
+    Dictionary<Timeline, object> timelinesWithTimestamps,
+    DateTime fromLocalTime,
+    DateTime toLocalTime,
+    Action<Dictionary<Timeline, DayViewLoadResult?>, Exception?> onLoadComplete)
+  {
+    // onLoadComplete runs on the worker thread, not on the caller's thread.
+    ThreadHelper.QueueUserWorkItem((Action) (() =>
+    {
+      try
+      {
+        foreach (Timeline timeline1 in timelinesWithTimestamps.Keys)
+        {
+          // Copy of the loop variable that the Group and Activity factory lambdas capture.
+          Timeline timeline = timeline1;
+          try
+          {
+            // One callback per timeline with a single-entry dictionary, so a failing timeline does
+            // not stop the others from loading.
+            onLoadComplete(new Timeline[1]
+            {
+              timeline
+            }.ToDictionary<Timeline, Timeline, DayViewLoadResult?>((Func<Timeline, Timeline>) (a => a), (Func<Timeline, DayViewLoadResult?>) (a => new DayViewLoadResult(this.googleCalendarImporter.GetEvents(((GoogleCalendarTimeline) a).TimelineKey, (Func<Group>) (() => this.timelineEntityFactory.Create<Group>(timeline)), (Func<Activity>) (() => this.timelineEntityFactory.Create<Activity>(timeline)), ((GoogleCalendarTimeline) a).CalendarsToShow, fromLocalTime, toLocalTime), new Folder[0], (object) null))), (Exception) null);
+          }
+          catch (Exception ex)
+          {
+            // A failed timeline is reported with a null result and its exception; the loop then
+            // moves to the next timeline.
+            onLoadComplete(new Timeline[1]
+            {
+              timeline
+            }.ToDictionary<Timeline, Timeline, DayViewLoadResult?>((Func<Timeline, Timeline>) (a => a), (Func<Timeline, DayViewLoadResult?>) (a => (DayViewLoadResult?) null)), ex);
+          }
+        }
+      }
+      catch (Exception ex)
+      {
+        // Failure outside a single timeline's load reports null for every timeline, including ones
+        // that may already have been reported.
+        onLoadComplete(timelinesWithTimestamps.Keys.ToDictionary<Timeline, Timeline, DayViewLoadResult?>((Func<Timeline, Timeline>) (a => a), (Func<Timeline, DayViewLoadResult?>) (a => (DayViewLoadResult?) null)), ex);
+      }
+    }));
+  }
+}

@@ -1,0 +1,14 @@
+using System.Windows.Controls;
+using Finkit.ManicTime.Client.Main.Views;
+
+namespace ClientPlugins.Timelines.OutlookCalendar.Wizard
+{
+    public partial class AddOutlookCalendarSourceTimelineView : ViewControl
+    {
+        public AddOutlookCalendarSourceTimelineView()
+        {
+            // Loads the XAML-declared content; required before the view is used.
+            InitializeComponent();
+        }
+    }
+}

@@ -1,0 +1,124 @@
+using System;
+using System.IO;
+using Finkit.ManicTime.Shared;
+using Finkit.ManicTime.Shared.AppSettings;
+using Finkit.ManicTime.Shared.Logging;
+using Finkit.ManicTime.Shared.Plugins;
+using Microsoft.Extensions.DependencyInjection;
+using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
+
+namespace Plugins.CustomTitle
+{
+    /// <summary>
+    /// Built from the service container; the constructor does all setup, and Dispose releases the
+    /// settings subscription and the retriever.
+    /// </summary>
+    [Plugin]
+    public class CustomTitlePlugin : IDisposable
+    {
+        private readonly CustomTitleRetreiver _customTitleRetreiver;
+        private readonly JumpListRecentFileRetriever _jumpListRecentFileRetriever;
+        private readonly IDisposable _observer;
+
+        public CustomTitlePlugin(GlobalAppSettings appSettings,
+                JumpListRecentFileRetriever jumpListRecentFileRetriever,
+                CustomTitleRetreiver customTitleRetreiver)
+        {
+            _jumpListRecentFileRetriever = jumpListRecentFileRetriever;
+            _customTitleRetreiver = customTitleRetreiver;
+
+            var setting = appSettings.GetSnapshot();
+            SetIsEnabled(setting);
+            // Migration runs before the missing-file check, so a moved file is kept and defaults
+            // are written only when nothing was moved.
+            CopyResourceFileToDataDir(Path.Combine(setting.DataDir(), Resource.BuiltinRulesFileName), _customTitleRetreiver.GetLocalRulesFilePath());
+            CreateLocalRulesFileIfMissing(_customTitleRetreiver.GetLocalRulesFilePath());
+
+            _observer = appSettings.SafeSubscribe(SetIsEnabled);
+        }
+
+        private void SetIsEnabled(IGlobalAppSettingsSnapshot snapshot)
+        {
+            // A missing setting counts as disabled, so recent-file lookup stays off until the user
+            // turns it on.
+            var isEnabled = snapshot.Get<bool?>(Constants.SettingKey_IsEnabled) ?? false;
+            _jumpListRecentFileRetriever.SetIsEnabled(isEnabled);
+        }
+
+        /// <summary>
+        /// Despite the names, dataDir is the old rules file path and userDir is the local rules
+        /// file path.
+        /// </summary>
+        private void CopyResourceFileToDataDir(string dataDir, string userDir)
+        {
+            try
+            {
+                if (File.Exists(dataDir))
+                {
+                    // An old file identical to the defaults holds no user edits, so it is deleted
+                    // rather than moved.
+                    if (File.ReadAllText(dataDir) == Resource.Text)
+                    {
+                        File.Delete(dataDir);
+                        return;
+                    }
+
+                    if (File.Exists(userDir))
+                    {
+                        // An existing local file is replaced only when it still equals the
+                        // defaults; otherwise both files are left as they are.
+                        if (File.ReadAllText(userDir) == Resource.Text)
+                        {
+                            File.Delete(userDir);
+                            File.Move(dataDir, userDir);
+                        }
+                    }
+                    else
+                    {
+                        EnsureDirectoryExists(userDir);
+                        File.Move(dataDir, userDir);
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                // Failures are logged and swallowed so that a file problem never stops the plugin
+                // from loading.
+                ApplicationLog.WriteError(ex);
+            }
+        }
+
+        private void CreateLocalRulesFileIfMissing(string path)
+        {
+            try
+            {
+                if (!File.Exists(path))
+                {
+                    EnsureDirectoryExists(path);
+                    File.WriteAllText(path, Resource.Text);
+                    ApplicationLog.WriteInfo(Constants.BuiltinRulesFileNotFoundWarning, path);
+                }
+            }
+            catch (Exception ex)
+            {
+                ApplicationLog.WriteError(ex);
+            }
+        }
+
+        private static void EnsureDirectoryExists(string filepath)
+        {
+            var dirPath = Path.GetDirectoryName(filepath);
+            // GetDirectoryName returns null for a root path; there is then no directory to create.
+            if (dirPath != null && Directory.Exists(dirPath) == false)
+            {
+                Directory.CreateDirectory(dirPath);
+            }
+        }
+
+        public void Dispose()
+        {
+            _observer.Dispose();
+            _customTitleRetreiver.Dispose();
+        }
+    }
+}
