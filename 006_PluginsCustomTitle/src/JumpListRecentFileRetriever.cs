@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using Finkit.ManicTime.Shared;
+using Finkit.ManicTime.Shared.Logging;
 using JumpList;
 using JumpList.Automatic;
 using JumpList.Shared;
@@ -46,6 +47,36 @@ public partial class JumpListRecentFileRetriever
         {
             // The encoding provider has to be registered before any jumplist parsing.
             EnsureEncodingProvider();
+        }
+    }
+
+    /// <summary>
+    /// Full path of the most recent jumplist entry named <paramref name="documentName"/>, searched
+    /// first in the jumplist that served <paramref name="processId"/> before, else in all recent
+    /// ones. countTries is false when the jumplists could not be read, so that the caller does not
+    /// count this try toward its retry limit.
+    /// </summary>
+    public (string? path, bool countTries) GetRecentFilePathDocument(string documentName, int processId)
+    {
+        try
+        {
+            AutomaticDestinationWithTimestamp? automaticDestination = GetAutomaticDestination(processId);
+
+            (string? appId, string? path, DateTimeOffset? modified) = automaticDestination == null
+                ? GetMostRecentFileAny(documentName)
+                : GetMostRecent(automaticDestination, documentName);
+
+            if (appId != null)
+            {
+                _appIdCacheByPid.Set(processId, appId);
+            }
+
+            return (path, true);
+        }
+        catch (Exception ex)
+        {
+            ApplicationLog.WriteError(ex);
+            return (null, false);
         }
     }
 

@@ -31,4 +31,6 @@ internal class Resource
     internal static System.Globalization.CultureInfo? Culture { get; set; }
 
     internal static string Text => ResourceManager.GetString("Unknown", Culture)!;
+
+    internal static string BuiltinRulesFileName => ResourceManager.GetString("BuiltinRulesFileName", Culture)!;
 }

@@ -1,0 +1,61 @@
+using Finkit.ManicTime.Shared.AppSettings;
+using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
+using PluginHost;
+
+const string usage = """
+    usage:
+      document <process> "<window title>" [--version N] [--pid N] [--window FILE] [--data DIR] [--set key=value]...
+    """;
+
+var positional = new List<string>();
+var options = new Dictionary<string, string>();
+var settings = new GlobalAppSettings();
+for (int i = 0; i < args.Length; i++)
+{
+    if (!args[i].StartsWith("--"))
+    {
+        positional.Add(args[i]);
+    }
+    else if (i + 1 >= args.Length)
+    {
+        Console.Error.WriteLine($"{args[i]} needs a value\n{usage}");
+        return 2;
+    }
+    else if (args[i] == "--set")
+    {
+        var pair = args[++i].Split('=', 2);
+        settings.Set(pair[0], pair.Length > 1 ? pair[1] : "");
+    }
+    else
+    {
+        options[args[i][2..]] = args[++i];
+    }
+}
+
+if (options.TryGetValue("data", out var dataDir))
+{
+    settings.Set(SettingsDirectories.DataDirKey, Path.GetFullPath(dataDir));
+}
+
+switch (positional.FirstOrDefault())
+{
+    case "document" when positional.Count == 3:
+    {
+        using var host = new Host(settings);
+        var application = new ApplicationInfo
+        {
+            ProcessName = positional[1],
+            WindowTitle = positional[2],
+            ProcessId = options.TryGetValue("pid", out var pid) ? int.Parse(pid) : Environment.ProcessId,
+            ProductMajorPart = options.TryGetValue("version", out var version) ? int.Parse(version) : null,
+        };
+        var document = host.GetDocument(application);
+        Console.WriteLine(document == null
+            ? "no document"
+            : $"group: {document.DocumentGroupName}\nname: {document.DocumentName}\ntype: {document.DocumentType}");
+        return 0;
+    }
+    default:
+        Console.Error.WriteLine(usage);
+        return 2;
+}
