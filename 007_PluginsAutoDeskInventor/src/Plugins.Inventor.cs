@@ -1,5 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Runtime.InteropServices;
+using Finkit.ManicTime.Common.Win32.COM;
 using ManicTime;
 using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
 using ManicTime.Client.Tracker.Win.EventTracking.Publishers.ApplicationTracking.Handlers.DocumentTracking;
@@ -34,4 +37,49 @@ public class InventorRetriever : DocumentRetreiverBase
     { return string.Equals(application.ProcessName, "Inventor", StringComparison.OrdinalIgnoreCase); }
 
     private readonly Dictionary<string, DocumentInfo> documents = new Dictionary<string, DocumentInfo>();
+
+    /// <summary>
+    /// The full file name of Inventor's active document, kept for the window; while the call to
+    /// Inventor fails, the document last kept for the window. No document while Inventor is not
+    /// running.
+    /// </summary>
+    protected override DocumentInfo GetProcessDocument(ApplicationInfo application)
+    {
+        string window = application.WindowHandle.ToString();
+        dynamic inventorApplication = null;
+        try
+        {
+            inventorApplication = MarshalEx.GetActiveObject("Inventor.Application");
+
+            dynamic activeDocument = ReflectionDynamicWrapperExtension.GetReflectionDynamicWrapper(inventorApplication).ActiveDocument;
+            if (activeDocument == null)
+                return null;
+
+            string fullFileName = ReflectionDynamicWrapperExtension.GetReflectionDynamicWrapper(activeDocument).FullFileName;
+            if (string.IsNullOrEmpty(fullFileName))
+                return null;
+
+            var document = new DocumentInfo
+            {
+                DocumentGroupName = Path.GetFileName(fullFileName),
+                DocumentName = fullFileName,
+                DocumentType = "inventor"
+            };
+            documents[window] = document;
+            return document;
+        }
+        catch (COMException ex) when ((uint)ex.ErrorCode == RpcCallError)
+        {
+            return documents.GetValueOrDefault(window);
+        }
+        catch (COMException)
+        {
+            return null;
+        }
+        finally
+        {
+            if (inventorApplication != null)
+                Marshal.ReleaseComObject(inventorApplication);
+        }
+    }
 }

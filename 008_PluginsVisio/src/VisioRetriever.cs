@@ -16,6 +16,30 @@ public class VisioRetriever : DocumentRetreiverBase
         => string.Equals(application.ProcessName, "visio", StringComparison.OrdinalIgnoreCase);
 
     /// <summary>
+    /// The active document, kept for the window; while Visio rejects the call to retry later, the
+    /// document last kept for the window. No document while Visio is not running.
+    /// </summary>
+    protected override DocumentInfo GetProcessDocument(ApplicationInfo application)
+    {
+        string window = application.WindowHandle.ToString();
+        try
+        {
+            DocumentInfo document = GetDocument();
+            if (document != null)
+                cachedDocuments[window] = document;
+            return document;
+        }
+        catch (COMException ex) when ((uint)ex.ErrorCode == RpcServerCallRetryLater)
+        {
+            return cachedDocuments.GetValueOrDefault(window);
+        }
+        catch (COMException)
+        {
+            return null;
+        }
+    }
+
+    /// <summary>
     /// Returns info about the document that is active in Visio.
     /// </summary>
     private DocumentInfo GetDocument()

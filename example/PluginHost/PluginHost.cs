@@ -17,6 +17,8 @@ public sealed class Host : IDisposable
     public static readonly Assembly[] PluginAssemblies =
     [
         typeof(Plugins.CustomTitle.CustomTitlePlugin).Assembly,
+        typeof(Plugins.AutoDeskInventor.InventorRetriever).Assembly,
+        typeof(Plugins.Visio.VisioRetriever).Assembly,
     ];
 
     private readonly List<object> _plugins = new();
