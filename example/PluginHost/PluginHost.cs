@@ -3,7 +3,9 @@ using Finkit.ManicTime.Shared.AppSettings;
 using Finkit.ManicTime.Shared.Plugins;
 using Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager;
 using ManicTime;
+using ManicTime.Client.Tracker.EventTracking.Handlers.StatusTracking;
 using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
+using ManicTime.Client.Tracker.Win;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace PluginHost;
@@ -16,6 +18,7 @@ public sealed class Host : IDisposable
 {
     public static readonly Assembly[] PluginAssemblies =
     [
+        typeof(ManicTime.Client.Plugins.Brave.Brave88UrlRetreiver).Assembly,
         typeof(Plugins.CustomTitle.CustomTitlePlugin).Assembly,
         typeof(Plugins.AutoDeskInventor.InventorRetriever).Assembly,
         typeof(Plugins.Visio.VisioRetriever).Assembly,
@@ -29,6 +32,7 @@ public sealed class Host : IDisposable
         var dataDir = settings.GetSnapshot().DataDir();
         var services = new ServiceCollection();
         services.AddSingleton(settings);
+        services.AddLogging();
 
         var contexts = PluginAssemblies.ToDictionary(a => a, a => new PluginContext(
             Path.GetDirectoryName(a.Location)!,
@@ -78,6 +82,12 @@ public sealed class Host : IDisposable
 
         return null;
     }
+
+    /// <summary>Asks every application-status provider; the first status given wins.</summary>
+    public ApplicationStatus? GetApplicationStatus(ActiveProcess process, IntPtr windowHandle)
+        => Services.GetServices<IApplicationStatusProvider>()
+            .Select(p => p.GetApplicationStatus(process, windowHandle))
+            .FirstOrDefault(s => s != null);
 
     public void Dispose()
     {

@@ -1,10 +1,13 @@
+using Finkit.ManicTime.Common.Win32;
 using Finkit.ManicTime.Shared.AppSettings;
 using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
+using ManicTime.Client.Tracker.Win;
 using PluginHost;
 
 const string usage = """
     usage:
       document <process> "<window title>" [--version N] [--pid N] [--window FILE] [--data DIR] [--set key=value]...
+      status <process> [--version N] --window FILE
     """;
 
 var positional = new List<string>();
@@ -37,6 +40,9 @@ if (options.TryGetValue("data", out var dataDir))
     settings.Set(SettingsDirectories.DataDirKey, Path.GetFullPath(dataDir));
 }
 
+var window = options.TryGetValue("window", out var windowFile) ? Desktop.Load(windowFile) : null;
+int? productVersion = options.TryGetValue("version", out var version) ? int.Parse(version) : null;
+
 switch (positional.FirstOrDefault())
 {
     case "document" when positional.Count == 3:
@@ -47,12 +53,20 @@ switch (positional.FirstOrDefault())
             ProcessName = positional[1],
             WindowTitle = positional[2],
             ProcessId = options.TryGetValue("pid", out var pid) ? int.Parse(pid) : Environment.ProcessId,
-            ProductMajorPart = options.TryGetValue("version", out var version) ? int.Parse(version) : null,
+            ProductMajorPart = productVersion,
+            WindowHandle = (IntPtr)(window?.Handle ?? 0),
         };
         var document = host.GetDocument(application);
         Console.WriteLine(document == null
             ? "no document"
             : $"group: {document.DocumentGroupName}\nname: {document.DocumentName}\ntype: {document.DocumentType}");
+        return 0;
+    }
+    case "status" when positional.Count == 2 && window != null:
+    {
+        using var host = new Host(settings);
+        var status = host.GetApplicationStatus(new ActiveProcess { ProcessName = positional[1], ProductMajorPart = productVersion }, (IntPtr)window.Handle);
+        Console.WriteLine(status == null ? "no status" : $"status: {status}");
         return 0;
     }
     default:

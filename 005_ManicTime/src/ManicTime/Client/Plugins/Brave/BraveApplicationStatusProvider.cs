@@ -7,7 +7,7 @@ using Microsoft.Extensions.Logging;
 using System.Text;
 using System.Text.RegularExpressions;
 using UIAComWrapper;
-using WindowsFunctions = ManicTime.Client.Tracker.Win.WindowsFunctions;
+using WindowsFunctions = Finkit.ManicTime.Common.Win32.WindowsFunctions;
 
 namespace ManicTime.Client.Plugins.Brave;
 

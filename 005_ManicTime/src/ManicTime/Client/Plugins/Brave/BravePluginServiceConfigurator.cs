@@ -11,8 +11,6 @@ public class BravePluginServiceConfigurator : IServiceConfigurator
     {
         //This registration will be called when MT client detects web browser window as a foreground window.
         services.AddSingleton<IDocumentRetreiver, Brave88UrlRetreiver>();
-        services.AddSingleton<IDocumentRetreiver, Brave89UrlRetreiver>();
-        services.AddSingleton<IDocumentRetreiver, Brave92UrlRetreiver>();
 
         //This registration will allow us to search which processes should be tracked.
         services.AddSingleton<IApplicationStatusProvider, BraveApplicationStatusProvider>();
