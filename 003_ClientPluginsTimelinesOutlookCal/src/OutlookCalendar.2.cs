@@ -1,4 +1,3 @@
-using ManicTime.Api;
 
 namespace ClientPlugins.Timelines.OutlookCalendar
 {

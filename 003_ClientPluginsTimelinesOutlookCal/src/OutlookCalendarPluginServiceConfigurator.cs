@@ -14,6 +14,9 @@ namespace ClientPlugins.Timelines.OutlookCalendar
             // calendar timeline for the application's lifetime.
             services.AddSingleton<OutlookCalendarDayViewLoader>();
             services.AddSingleton<OutlookCalendarActivityFetcher>();
+
+            // Transient so each add-timeline wizard starts with a new view model.
+            services.AddTransient<Wizard.AddOutlookCalendarSourceTimelineViewModel>();
         }
     }
 }

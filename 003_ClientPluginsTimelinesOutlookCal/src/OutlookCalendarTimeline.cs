@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Finkit.ManicTime.Plugins.Timelines;
-using ManicTime.Api;
 
 namespace ClientPlugins.Timelines.OutlookCalendar
 {
@@ -36,7 +35,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                 if (UseCategories == null)
                 {
                     // Writes false back into Properties so the default is saved with the timeline.
-                    this.UseCategories = UseCategories = false;
+                    this.UseCategories = (bool)(UseCategories = false);
                     return UseCategories.Value;
                 }
 

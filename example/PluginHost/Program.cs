@@ -1,4 +1,6 @@
+using System.Globalization;
 using Finkit.ManicTime.Common.Win32;
+using Finkit.ManicTime.Plugins.Activities;
 using Finkit.ManicTime.Shared.AppSettings;
 using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
 using ManicTime.Client.Tracker.Win;
@@ -8,6 +10,7 @@ const string usage = """
     usage:
       document <process> "<window title>" [--version N] [--pid N] [--window FILE] [--data DIR] [--set key=value]...
       status <process> [--version N] --window FILE
+      calendar <timeline type> <from yyyy-M-d> <to yyyy-M-d> --timeline FILE [--set key=value]...
     """;
 
 var positional = new List<string>();
@@ -69,7 +72,44 @@ switch (positional.FirstOrDefault())
         Console.WriteLine(status == null ? "no status" : $"status: {status}");
         return 0;
     }
+    case "calendar" when positional.Count == 4 && options.ContainsKey("timeline"):
+    {
+        using var host = new Host(settings);
+        var from = DateOnly.Parse(positional[2], CultureInfo.InvariantCulture);
+        var to = DateOnly.Parse(positional[3], CultureInfo.InvariantCulture);
+        var timeline = host.LoadTimeline(positional[1], options["timeline"]);
+        Console.WriteLine($"timeline: {timeline.DisplayName} ({timeline.GetType().Name})");
+
+        var (result, error) = host.LoadDayView(timeline, from.ToDateTime(TimeOnly.MinValue), to.AddDays(1).ToDateTime(TimeOnly.MinValue));
+        Console.WriteLine("day view:");
+        Print(result?.Activities ?? [], error);
+
+        Console.WriteLine("activities:");
+        try
+        {
+            Print(host.FetchActivities(timeline, from, to), null);
+        }
+        catch (Exception ex)
+        {
+            Print([], ex);
+        }
+
+        return 0;
+    }
     default:
         Console.Error.WriteLine(usage);
         return 2;
+}
+
+static void Print(IEnumerable<Activity> activities, Exception? error)
+{
+    foreach (var a in activities)
+    {
+        Console.WriteLine($"  {a.StartTime:yyyy-MM-dd HH:mm} - {a.EndTime:yyyy-MM-dd HH:mm}  [{a.Group?.DisplayName}] {a.DisplayName}{(a.IsActive ? "" : " (inactive)")}");
+    }
+
+    if (error != null)
+    {
+        Console.WriteLine($"  error: {error.GetBaseException().GetType().Name}: {error.GetBaseException().Message}");
+    }
 }

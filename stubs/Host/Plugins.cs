@@ -20,7 +20,7 @@ namespace Finkit.ManicTime.Shared.Plugins
 namespace Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager
 {
     /// <summary>Where a plug-in's assembly lies and where it may keep its own files.</summary>
-    public class PluginContext
+    public partial class PluginContext
     {
         public PluginContext(string assemblyDir, string contentDir)
         {

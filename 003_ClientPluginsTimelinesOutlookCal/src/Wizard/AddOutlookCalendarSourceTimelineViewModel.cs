@@ -205,10 +205,10 @@ namespace ClientPlugins.Timelines.OutlookCalendar.Wizard
                 OutlookCalendarTimeline timeline;
                 if (State.EditedTimeline == null)
                 {
-                    // The same type name is passed twice and then also written to SourceTypeName;
-                    // the importer and editor look the timeline up by this string.
-                    timeline = (OutlookCalendarTimeline)timelineFactory.Create("OutlookCalendarTimeline", "OutlookCalendarTimeline");
-                    timeline.SourceTypeName = "OutlookCalendarTimeline";
+                    // Made through the factory that the plug-in registers under its timeline type
+                    // name; the source type name is also written to SourceTypeName.
+                    timeline = (OutlookCalendarTimeline)timelineFactory.Create(OutlookCalendarPlugin.TimelineTypeName, OutlookCalendarPlugin.SourceTypeName);
+                    timeline.SourceTypeName = OutlookCalendarPlugin.SourceTypeName;
                 }
                 else
                 {

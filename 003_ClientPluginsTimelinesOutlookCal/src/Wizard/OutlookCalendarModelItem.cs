@@ -1,5 +1,4 @@
 using System.ComponentModel;
-using ManicTime.Api;
 
 namespace ClientPlugins.Timelines.OutlookCalendar.Wizard
 {
