@@ -21,6 +21,9 @@ namespace ClientPlugins.Timelines.GoogleCalendar
 			services.AddSingleton<GoogleCalendarDayViewLoader>();
 			services.AddSingleton<GoogleCalendarActivityFetcher>();
 			services.AddSingleton<GoogleCalendarImporter>();
+
+			// Transient so each add-timeline wizard starts with a new view model.
+			services.AddTransient<Wizard.AddGoogleCalendarTimelineViewModel>();
 		}
 	}
 }

@@ -1,4 +1,4 @@
-using Oblatix.ManicTime.Plugins.Timelines;
+using Finkit.ManicTime.Plugins.Timelines;
 
 namespace ClientPlugins.Timelines.GoogleCalendar
 {
@@ -19,7 +19,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar
             get { return GetPropertyValueOrDefault<string[]>(nameof(CalendarsToShow)); }
             set { Properties[nameof(CalendarsToShow)] = value; }
         }
-        public GoogleCalendarTimeline(TimelineType timelineType, string typeName, string genericTypeName, System.Func<Oblatix.ManicTime.Plugins.Timelines.Timeline, string> getDefaultDisplayName) 
+        public GoogleCalendarTimeline(TimelineType timelineType, string typeName, string genericTypeName, System.Func<Finkit.ManicTime.Plugins.Timelines.Timeline, string> getDefaultDisplayName) 
             : base(timelineType, typeName, genericTypeName, getDefaultDisplayName)
         {
         }

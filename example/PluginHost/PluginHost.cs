@@ -24,6 +24,7 @@ public sealed class Host : IDisposable
 {
     public static readonly Assembly[] PluginAssemblies =
     [
+        typeof(ClientPlugins.Timelines.GoogleCalendar.GoogleCalendarPlugin).Assembly,
         typeof(ClientPlugins.Timelines.OutlookCalendar.OutlookCalendarPlugin).Assembly,
         typeof(ManicTime.Client.Plugins.Brave.Brave88UrlRetreiver).Assembly,
         typeof(Plugins.CustomTitle.CustomTitlePlugin).Assembly,

@@ -105,7 +105,7 @@ static void Print(IEnumerable<Activity> activities, Exception? error)
 {
     foreach (var a in activities)
     {
-        Console.WriteLine($"  {a.StartTime:yyyy-MM-dd HH:mm} - {a.EndTime:yyyy-MM-dd HH:mm}  [{a.Group?.DisplayName}] {a.DisplayName}{(a.IsActive ? "" : " (inactive)")}");
+        Console.WriteLine($"  {a.StartTime:yyyy-MM-dd HH:mm} - {a.EndTime:yyyy-MM-dd HH:mm}  [{a.Group?.DisplayName} #{a.Group?.Color:x6}] {a.DisplayName}{(a.IsActive ? "" : " (inactive)")}");
     }
 
     if (error != null)

@@ -18,6 +18,39 @@ namespace Finkit.ManicTime.Common
     public static class WebTopics
     {
         public const string HelpAddOutlookTimeline = "help/add-outlook-calendar-timeline";
+        public const string HelpAddGoogleTimeline = "help/add-google-calendar-timeline";
+    }
+}
+
+namespace Finkit.ManicTime.Common.Core
+{
+    /// <summary>A command bound to a button: runs the action while it can execute.</summary>
+    public class DelegateCommand : System.Windows.Input.ICommand
+    {
+        private readonly Action _execute;
+        private bool _canExecute = true;
+
+        public DelegateCommand(Action execute) => _execute = execute;
+
+        public event EventHandler? CanExecuteChanged;
+
+        public bool CanExecute
+        {
+            get => _canExecute;
+            set
+            {
+                _canExecute = value;
+                CanExecuteChanged?.Invoke(this, EventArgs.Empty);
+            }
+        }
+
+        bool System.Windows.Input.ICommand.CanExecute(object? parameter) => CanExecute;
+
+        public void Execute(object? parameter = null)
+        {
+            if (CanExecute)
+                _execute();
+        }
     }
 }
 
@@ -47,6 +80,22 @@ namespace Finkit.ManicTime.Client.Views
         public void UpdateTimeline(Timeline timeline) => UpdatedTimelines.Add(timeline);
     }
 
+    public enum MessageButtons
+    {
+        Ok,
+        Cancel
+    }
+
+    public static class ViewHelper
+    {
+        /// <summary>The client shows the error in a dialog over the window; here it is logged.</summary>
+        public static void ShowError(object? windowHost, Exception? error)
+        {
+            if (error != null)
+                Shared.Logging.ApplicationLog.WriteError(error);
+        }
+    }
+
     /// <summary>One page of a wizard, bound to its view.</summary>
     public abstract class WizardModel<TState> : INotifyPropertyChanged
     {
@@ -57,6 +106,24 @@ namespace Finkit.ManicTime.Client.Views
         public string? HelpTopic { get; set; }
 
         public TState State { get; set; } = default!;
+
+        /// <summary>The window that shows the wizard.</summary>
+        public object? WindowHost { get; set; }
+
+        public bool IsRefreshing { get; set; }
+
+        public bool ShowCancelButton { get; set; }
+
+        /// <summary>Raised when the page asks the wizard to close, with the button that closed it.</summary>
+        public event Action<MessageButtons>? CloseRequested;
+
+        public void Cancel() => OnCancel();
+
+        protected virtual void OnCancel()
+        {
+        }
+
+        protected void OnCloseRequested(MessageButtons button) => CloseRequested?.Invoke(button);
 
         public virtual void OnViewLoaded(bool isReloaded)
         {

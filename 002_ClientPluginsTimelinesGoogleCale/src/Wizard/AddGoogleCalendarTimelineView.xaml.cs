@@ -1,5 +1,5 @@
-using Oblatix.ManicTime.Client.Main.Views;
-using Oblatix.ManicTime.Plugins.Timelines;
+using Finkit.ManicTime.Client.Main.Views;
+using Finkit.ManicTime.Plugins.Timelines;
 using System.Windows;
 using System.Windows.Controls;
 

@@ -3,14 +3,13 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
-using ClientPlugins.Timelines.GoogleCalendar.Properties;
-using Oblatix.ManicTime.Client.Main.Views;
-using Oblatix.ManicTime.Client.Views;
-using Oblatix.ManicTime.Common;
-using Oblatix.ManicTime.Common.Core;
-using Oblatix.ManicTime.Common.Localization;
-using Oblatix.ManicTime.Plugins.Timelines;
-using Oblatix.ManicTime.Shared.Helpers;
+using Finkit.ManicTime.Client.Main.Views;
+using Finkit.ManicTime.Client.Views;
+using Finkit.ManicTime.Common;
+using Finkit.ManicTime.Common.Core;
+using Finkit.ManicTime.Common.Localization;
+using Finkit.ManicTime.Plugins.Timelines;
+using Finkit.ManicTime.Shared.Helpers;
 using Google.Apis.Auth.OAuth2;
 
 namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
@@ -228,9 +227,9 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
 
                 editedTimeline =
                     (GoogleCalendarTimeline)timelineFactory.Create(
-                        GoogleCalendarTimeline.GoogleCalendarTimelineTypeName, string.Empty);
+                        GoogleCalendarPlugin.TimelineTypeName, string.Empty);
 
-                editedTimeline.SourceTypeName = GoogleCalendarTimeline.GoogleCalendarTimelineTypeName;
+                editedTimeline.SourceTypeName = GoogleCalendarPlugin.TimelineTypeName;
                 editedTimeline.SourceAddress = "";
                 editedTimeline.TimelineKey = newTimelineTag;
             }
