@@ -19,6 +19,18 @@ public static class TestCalendarServer
               { "id": "h1", "summary": "Day off", "start": { "date": "2026-12-08" }, "end": { "date": "2026-12-09" } } ] },
             { "id": "private", "summary": "Private", "colorId": "1", "backgroundColor": "#ac725e", "events": [
               { "id": "p1", "summary": "Dentist", "start": { "dateTime": "2026-12-07T08:00:00" }, "end": { "dateTime": "2026-12-07T08:30:00" } } ] }
+          ],
+          "office365": [
+            { "id": "o1", "subject": "Standup", "location": { "displayName": "Room 1" }, "categories": [ "Team", "Daily" ], "isAllDay": false,
+              "start": { "dateTime": "2026-12-07T09:00:00" }, "end": { "dateTime": "2026-12-07T09:15:00" } },
+            { "id": "o2", "subject": "Call", "location": { "displayName": "" }, "categories": [], "isAllDay": false,
+              "start": { "dateTime": "2026-12-07T16:00:00" }, "end": { "dateTime": "2026-12-07T17:30:00" } },
+            { "id": "o3", "subject": "Conference", "location": { "displayName": "Berlin" }, "isAllDay": true,
+              "start": { "dateTime": "2026-12-08T00:00:00" }, "end": { "dateTime": "2026-12-09T00:00:00" } },
+            { "id": "o4", "subject": "Night deploy", "location": { "displayName": "" }, "isAllDay": false,
+              "start": { "dateTime": "2026-12-08T23:00:00" }, "end": { "dateTime": "2026-12-09T01:00:00" } },
+            { "id": "o5", "subject": "Early", "location": { "displayName": "" }, "isAllDay": false,
+              "start": { "dateTime": "2026-12-06T23:00:00" }, "end": { "dateTime": "2026-12-07T01:00:00" } }
           ]
         }
         """;
@@ -33,4 +45,6 @@ public static class TestCalendarServer
     });
 
     public static string Url => Server.Value.Url;
+
+    public static string CalendarViewAddress => Url + "api/v2.0/me/calendarview";
 }

@@ -1,11 +1,18 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Threading;
 using System.Threading.Tasks;
-using Oblatix.ManicTime.Client.Timelines.Messaging;
-using Oblatix.ManicTime.Shared.Json;
+using Finkit.ManicTime.Client.Timelines.Messaging;
+using Finkit.ManicTime.Common.Servers.Repositories;
+using Finkit.ManicTime.Plugins.Activities;
+using Finkit.ManicTime.Plugins.Groups;
+using Finkit.ManicTime.Plugins.Timelines;
+using Finkit.ManicTime.Shared.AppSettings;
+using Finkit.ManicTime.Shared.DayStartShifting;
+using Finkit.ManicTime.Shared.Json;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
@@ -17,15 +24,48 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 
         readonly Office365Credentials globCredentials;
         private readonly TimelinesMessageClient timelinesMessageClient;
+        private readonly GlobalAppSettings globalAppSettings;
+
+        /// <summary>The setting that points the calendar view at another address.</summary>
+        public const string CalendarViewAddressKey = "ExchangeCalendar.CalendarViewAddress";
+        const string CalendarViewAddress = "https://outlook.office.com/api/v2.0/me/calendarview";
 
         public Office365CalendarService(
             Office365Credentials           globCredentials,
             Office365Authentication        authentication,
-            TimelinesMessageClient         timelinesMessageClient)
+            TimelinesMessageClient         timelinesMessageClient,
+            GlobalAppSettings              globalAppSettings)
         {
             this.globCredentials           = globCredentials;
             this.authentication            = authentication;
             this.timelinesMessageClient    = timelinesMessageClient;
+            this.globalAppSettings         = globalAppSettings;
+        }
+
+        /// <summary>
+        /// Activities of the days from <paramref name="startDate"/> to <paramref name="endDate"/>,
+        /// both included: from the first day's shifted start to the shifted start of the day after
+        /// the last. A timeline that holds a token sets the shared credentials from it first.
+        /// </summary>
+        public List<Activity> GetCalendarEvents(Timeline timeline, Func<Group> getGroup, Func<Activity> getActivity, Office365Credentials credentials, int startDate, int endDate, string query, IPE ipe, GlobalAppSettings globalAppSettings)
+        {
+            var exchangeCalendarTimeline = (ExchangeCalendarTimeline)timeline;
+            TimeSpan shift = globalAppSettings.GetSnapshot().GetDayStartShift();
+
+            if (exchangeCalendarTimeline.AccessToken != null)
+            {
+                credentials.SetGlobalCredentialsFromTimelineOptions(exchangeCalendarTimeline);
+            }
+
+            return ExchangeCalendarImporter.GetEvents(
+                exchangeCalendarTimeline,
+                getGroup,
+                getActivity,
+                startDate.AsStartDateTime(shift),
+                (endDate + 1).AsStartDateTime(shift),
+                this,
+                ipe.Decrypt,
+                shift).ToList();
         }
 
         public async Task<Office365CalendarItem[]> GetCalendarItems(DateTime from, DateTime to, ExchangeCalendarTimeline timeline = null)
@@ -42,7 +82,8 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             client.DefaultRequestHeaders.Authorization = authHeaderValue;
 
             // The "s" format writes the range without an offset, for example 2023-05-01T08:00:00.
-            var response = await client.GetAsync($"https://outlook.office.com/api/v2.0/me/calendarview?startDateTime={from:s}&endDateTime={to:s}");
+            var address = globalAppSettings.GetSnapshot().Get<string>(CalendarViewAddressKey) ?? CalendarViewAddress;
+            var response = await client.GetAsync($"{address}?startDateTime={from:s}&endDateTime={to:s}");
 
             var responseString = await response.Content.ReadAsStringAsync();
 
@@ -59,7 +100,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
         void UpdateGlobCredentials(ExchangeCalendarTimeline timeline)
         {
             timeline.AccessToken = globCredentials.AccessToken;
-            timeline.ValidUntilUtc = globCredentials.TokenExpiresOn.FormatIso8601();
+            timeline.ValidUntilUtc = globCredentials.ValidUntilUtc.FormatIso8601();
             // Each cache byte is widened to an int, so a 3-byte cache becomes an int array of
             // length 3.
             timeline.SerializedTokenCache = globCredentials.SerializedTokenCache.Select(b => (int)b).ToArray();
@@ -75,7 +116,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             // Renews when the token expires within five minutes, so a token that is still valid at
             // this check does not lapse during the request; a token expiring at 10:04 UTC is
             // renewed when checked at 10:00.
-            if (globCredentials.TokenExpiresOn < DateTime.UtcNow.AddMinutes(5))
+            if (globCredentials.ValidUntilUtc < DateTime.UtcNow.AddMinutes(5))
             {
                 // With no serialized token cache there is nothing to renew silently, so an
                 // interactive sign-in is needed.

@@ -1,8 +1,12 @@
 using System.Reflection;
 using System.Text.Json;
 using Finkit.ManicTime.Client.Plugins;
+using Finkit.ManicTime.Client.Timelines.Messaging;
+using Finkit.ManicTime.Common.Servers.Repositories;
 using Finkit.ManicTime.Client.Views.DayView;
 using Finkit.ManicTime.Common;
+using Finkit.ManicTime.Client.Views;
+using Finkit.ManicTime.Plugins;
 using Finkit.ManicTime.Plugins.Activities;
 using Finkit.ManicTime.Plugins.Timelines;
 using Finkit.ManicTime.Shared.AppSettings;
@@ -24,6 +28,7 @@ public sealed class Host : IDisposable
 {
     public static readonly Assembly[] PluginAssemblies =
     [
+        typeof(ClientPlugins.Timelines.ExchangeCalendar.ExchangeCalendarPlugin).Assembly,
         typeof(ClientPlugins.Timelines.GoogleCalendar.GoogleCalendarPlugin).Assembly,
         typeof(ClientPlugins.Timelines.OutlookCalendar.OutlookCalendarPlugin).Assembly,
         typeof(ManicTime.Client.Plugins.Brave.Brave88UrlRetreiver).Assembly,
@@ -47,6 +52,8 @@ public sealed class Host : IDisposable
         services.AddSingleton<ITimelineFactory>(TimelineTypes);
         services.AddSingleton<ITimelineEntityFactory>(TimelineTypes);
         services.AddSingleton<ISourceTypeRegistry>(SourceTypes);
+        services.AddSingleton<IPE>();
+        services.AddSingleton<TimelinesMessageClient>();
 
         var contexts = PluginAssemblies.ToDictionary(a => a, a => new PluginContext(
             Path.GetDirectoryName(a.Location)!,
@@ -145,7 +152,7 @@ public sealed class Host : IDisposable
             fromLocalTime,
             toLocalTime,
             (results, error) => done.TrySetResult((results.GetValueOrDefault(timeline), error)));
-        return done.Task.Wait(TimeSpan.FromMinutes(2)) ? done.Task.Result : (null, new TimeoutException("The day view did not load"));
+        return done.Task.Wait(TimeSpan.FromSeconds(10)) ? done.Task.Result : (null, new TimeoutException("The day view did not load"));
     }
 
     /// <summary>The timeline type's activity fetcher over the days, both included.</summary>

@@ -1,4 +1,5 @@
-// Stand-in for the calendar servers the calendar plug-ins call (Google Calendar): serves, on
+// Stand-in for the calendar servers the calendar plug-ins call (Google Calendar and the Office 365
+// calendar view): serves, on
 // 127.0.0.1, the calls the plug-ins make, from a JSON file of colours, calendars and events, each
 // events call filtered by its range. A call without a bearer token is refused (401).
 using System.Globalization;
@@ -85,6 +86,9 @@ public sealed class CalendarServer : IDisposable
                         return (404, Error(404, "Not Found"));
                     var events = Filter(calendar["events"]?.AsArray(), query["timeMin"], query["timeMax"], e => Google(e["start"]!), e => Google(e["end"]!));
                     return (200, new JsonObject { ["items"] = new JsonArray(events) });
+                case ["api", "v2.0", "me", "calendarview"]:
+                    var items = Filter(_data["office365"]?.AsArray(), query["startDateTime"], query["endDateTime"], e => Office(e["start"]!), e => Office(e["end"]!));
+                    return (200, new JsonObject { ["value"] = new JsonArray(items.Select(InUtc).ToArray()) });
             }
         }
         catch (FormatException ex)
@@ -117,6 +121,20 @@ public sealed class CalendarServer : IDisposable
         => DateTimeOffset.TryParse(text, CultureInfo.InvariantCulture, DateTimeStyles.AssumeLocal, out var time)
             ? time.LocalDateTime
             : throw new FormatException($"Not a time: {text}");
+
+    private static DateTime Office(JsonNode time) => Time((string)time["dateTime"]!);
+
+    /// <summary>A timed Office 365 event with its times in UTC, as the plug-in asks for; all-day events keep their dates.</summary>
+    private static JsonNode InUtc(JsonNode item)
+    {
+        if ((bool?)item["isAllDay"] != true)
+        {
+            foreach (var key in new[] { "start", "end" })
+                item[key] = new JsonObject { ["dateTime"] = Office(item[key]!).ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ss.fffffff"), ["timeZone"] = "UTC" };
+        }
+
+        return item;
+    }
 
     private static JsonNode Error(int code, string message) => new JsonObject { ["error"] = new JsonObject { ["code"] = code, ["message"] = message } };
 

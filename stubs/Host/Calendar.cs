@@ -2,7 +2,9 @@
 // timelines, their entities, the registries the plug-ins fill, and the day-view and activity
 // contracts.
 using System.Text.Json;
+using Finkit.ManicTime.Client.Views;
 using Finkit.ManicTime.Client.Views.DayView;
+using Finkit.ManicTime.Plugins;
 using Finkit.ManicTime.Plugins.Activities;
 using Finkit.ManicTime.Plugins.Folders;
 using Finkit.ManicTime.Plugins.Groups;
@@ -102,16 +104,6 @@ namespace Finkit.ManicTime.Plugins.Timelines
         }
     }
 
-    public interface ITimelineFactory
-    {
-        Timeline Create(string timelineTypeName, string sourceTypeName);
-    }
-
-    public interface ITimelineEntityFactory
-    {
-        T Create<T>(Timeline timeline) where T : class;
-    }
-
     public interface ITimelineTypeRegistry
     {
         void RegisterTimeline(TimelineType timelineType);
@@ -154,6 +146,80 @@ namespace Finkit.ManicTime.Plugins.Timelines
             => _entityFactories.TryGetValue((timeline.TimelineType.TypeName, typeof(T)), out var create)
                 ? (T)create()
                 : Activator.CreateInstance<T>();
+    }
+}
+
+namespace Finkit.ManicTime.Plugins
+{
+    public interface ITimelineEntityFactory
+    {
+        T Create<T>(Timeline timeline) where T : class;
+    }
+}
+
+namespace Finkit.ManicTime.Client.Views
+{
+    public interface ITimelineFactory
+    {
+        Timeline Create(string timelineTypeName, string sourceTypeName);
+    }
+}
+
+namespace Finkit.ManicTime.Client.ActivityTimelines
+{
+    /// <summary>An activity of a timeline whose activities all belong to one group.</summary>
+    public class SingleGroupActivity : Activity
+    {
+    }
+}
+
+namespace Finkit.ManicTime.Client.Timelines.Messaging
+{
+    public class SaveTimelineResult
+    {
+        public object? Timestamp { get; init; }
+    }
+
+    /// <summary>
+    /// The client's messages to its server about timelines. Here a save is kept in memory and gets
+    /// a new timestamp.
+    /// </summary>
+    public class TimelinesMessageClient
+    {
+        public List<Timeline> SavedTimelines { get; } = new();
+
+        public Task<SaveTimelineResult> SaveTimeline(Timeline timeline, CancellationToken cancellationToken)
+        {
+            lock (SavedTimelines)
+                SavedTimelines.Add(timeline);
+            return Task.FromResult(new SaveTimelineResult { Timestamp = DateTime.UtcNow.Ticks });
+        }
+    }
+}
+
+namespace Finkit.ManicTime.Common.Servers.Repositories
+{
+    /// <summary>
+    /// Decrypts the passwords that timelines store. The client encrypts them for the Windows user;
+    /// here passwords are stored as they are, so decrypting gives the text back.
+    /// </summary>
+    public class IPE
+    {
+        public string Decrypt(string encrypted) => encrypted;
+    }
+}
+
+namespace Finkit.ManicTime.Shared.Json
+{
+    public static class JsonSettings
+    {
+        public static Newtonsoft.Json.JsonSerializerSettings Default { get; } = new();
+    }
+
+    public static class Iso8601Extensions
+    {
+        /// <summary>Round-trip ISO 8601 text, as DateTimeOffset.Parse reads back.</summary>
+        public static string FormatIso8601(this DateTimeOffset time) => time.ToString("o", System.Globalization.CultureInfo.InvariantCulture);
     }
 }
 

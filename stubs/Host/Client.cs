@@ -19,6 +19,7 @@ namespace Finkit.ManicTime.Common
     {
         public const string HelpAddOutlookTimeline = "help/add-outlook-calendar-timeline";
         public const string HelpAddGoogleTimeline = "help/add-google-calendar-timeline";
+        public const string HelpAddExchangeTimeline = "help/add-exchange-calendar-timeline";
     }
 }
 

@@ -24,6 +24,9 @@ namespace Finkit.ManicTime.Shared.DayStartShifting
 
         /// <summary>The date of the shifted day that holds <paramref name="time"/>.</summary>
         public static DateTime AsStartDate(this DateTime time, TimeSpan shift) => (time - shift).Date;
+
+        /// <summary>The calendar time that a shifted day's time stands for: the start of a shifted day gives its midnight.</summary>
+        public static DateTime GetShiftedTime(this DateTime time, TimeSpan shift) => time - shift;
     }
 
     public static class DateTimeHelper
@@ -57,7 +60,18 @@ namespace Finkit.ManicTime.Shared.Helpers
 {
     public static class ThreadHelper
     {
-        public static void QueueUserWorkItem(Action action) => ThreadPool.QueueUserWorkItem(_ => action());
+        /// <summary>Runs the action on the thread pool; an exception it throws is logged.</summary>
+        public static void QueueUserWorkItem(Action action) => ThreadPool.QueueUserWorkItem(_ =>
+        {
+            try
+            {
+                action();
+            }
+            catch (Exception ex)
+            {
+                Logging.ApplicationLog.WriteError(ex);
+            }
+        });
     }
 
     public static class EnumerableExtensions

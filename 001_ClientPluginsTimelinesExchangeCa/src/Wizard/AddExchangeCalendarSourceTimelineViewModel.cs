@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Threading.Tasks;
 using Finkit.ManicTime.Client.Main.Views;
 using Finkit.ManicTime.Client.Views;
@@ -10,6 +11,7 @@ using Finkit.ManicTime.Plugins;
 using Finkit.ManicTime.Shared;
 using Finkit.ManicTime.Shared.AppSettings;
 using Finkit.ManicTime.Shared.Helpers;
+using Finkit.ManicTime.Shared.Json;
 using Finkit.ManicTime.Shared.Logging;
 
 namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard;
@@ -220,6 +222,7 @@ public class AddExchangeCalendarSourceTimelineViewModel : WizardModel<TimelineEd
             if (string.IsNullOrEmpty(UpdateInterval) || !int.TryParse(UpdateInterval, out var timelineUpdateInterval))
             {
                 UpdateInterval = "60";
+                timelineUpdateInterval = 60;
             }
 
             // Failed or untested sign-in keeps the wizard open and shows the connection status.
@@ -227,6 +230,37 @@ public class AddExchangeCalendarSourceTimelineViewModel : WizardModel<TimelineEd
             {
                 ConnectionStatusVisible = true;
                 return false;
+            }
+
+            ExchangeCalendarTimeline timeline;
+            if (State.EditedTimeline == null)
+            {
+                timeline = (ExchangeCalendarTimeline)timelineFactory.Create(ExchangeCalendarLoaderPluginConstants.TimelineTypeName, ExchangeCalendarLoaderPluginConstants.SourceTypeName);
+                timeline.SourceTypeName = ExchangeCalendarLoaderPluginConstants.SourceTypeName;
+                timeline.SourceAddress = "";
+            }
+            else
+            {
+                timeline = (ExchangeCalendarTimeline)State.EditedTimeline;
+            }
+
+            timeline.DisplayName = string.IsNullOrEmpty(Title) ? Translation.Current["ExchangeCalendar_DefaultTimelineDisplayName"] : Title;
+            timeline.UpdateInterval = TimeSpan.FromSeconds(timelineUpdateInterval);
+            timeline.Color = GetColorRgb();
+            // The signed-in token, its expiry and the token cache, so the timeline loads without
+            // signing in again.
+            timeline.AccessToken = credentials.AccessToken;
+            timeline.ValidUntilUtc = credentials.ValidUntilUtc.FormatIso8601();
+            timeline.SerializedTokenCache = credentials.SerializedTokenCache?.Select(b => (int)b).ToArray();
+            timeline.SerializedTokenCacheFormat = credentials.SerializedTokenCacheFormat;
+
+            if (State.EditedTimeline == null)
+            {
+                State.AddTimeline(timeline);
+            }
+            else
+            {
+                State.UpdateTimeline(timeline);
             }
 
             return true;

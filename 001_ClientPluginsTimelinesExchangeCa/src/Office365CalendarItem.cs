@@ -1,0 +1,30 @@
+using System;
+using System.Collections.Generic;
+
+namespace ClientPlugins.Timelines.ExchangeCalendar
+{
+    /// <summary>
+    /// One event of the Office 365 calendar view, with the fields the importer maps. Times come in
+    /// UTC, as the request asks for.
+    /// </summary>
+    public class Office365CalendarItem
+    {
+        public string id { get; set; }
+        public string subject { get; set; }
+        public Office365Location location { get; set; } = new Office365Location();
+        public List<string> categories { get; set; }
+        public bool isAllDay { get; set; }
+        public Office365DateTime start { get; set; }
+        public Office365DateTime end { get; set; }
+
+        public class Office365Location
+        {
+            public string displayName { get; set; }
+        }
+
+        public class Office365DateTime
+        {
+            public DateTime dateTime { get; set; }
+        }
+    }
+}
