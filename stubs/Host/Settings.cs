@@ -12,11 +12,48 @@ namespace Finkit.ManicTime.Shared.AppSettings
         private readonly Dictionary<string, object?> _values = new();
         private readonly List<Action<IGlobalAppSettingsSnapshot>> _subscribers = new();
 
+        private readonly List<MemorySettingsSource> _readOnlySources = new();
+
+        /// <summary>The values, with those of the read-only sources over them.</summary>
         public IGlobalAppSettingsSnapshot GetSnapshot(string? profile = null, bool useCache = true)
         {
             lock (_values)
-                return new Snapshot(new Dictionary<string, object?>(_values));
+            {
+                var values = new Dictionary<string, object?>(_values);
+                foreach (var source in _readOnlySources)
+                    foreach (var (key, value) in source.Settings.Values)
+                        values[key] = value;
+                return new Snapshot(values);
+            }
         }
+
+        /// <summary>Values that stand over the settings' own, such as a command's temporary database.</summary>
+        public void AddReadOnlySource(MemorySettingsSource source)
+        {
+            lock (_values)
+                _readOnlySources.Add(source);
+        }
+
+        public string? SettingsPath { get; private set; }
+
+        public SettingsFileUpdater? FileUpdater { get; private set; }
+
+        /// <summary>The Windows client's defaults: the directories that the settings don't name keep their defaults.</summary>
+        public void SetWinClientDefaults()
+        {
+        }
+
+        /// <summary>Reads no settings file here; the settings stay those set in memory.</summary>
+        public void InitializeSettings(IServiceProvider services, DynamicSettings defaults, string settingsPath, Func<byte[]?> readProtectedDefaults, out bool created)
+        {
+            SettingsPath = settingsPath;
+            lock (_values)
+                foreach (var (key, value) in defaults.Values)
+                    _values.TryAdd(key, value);
+            created = false;
+        }
+
+        public void InitializeP(SettingsFileUpdater fileUpdater) => FileUpdater = fileUpdater;
 
         public void Set(string key, object? value)
         {
@@ -66,6 +103,31 @@ namespace Finkit.ManicTime.Shared.AppSettings
                 return (T)System.ComponentModel.TypeDescriptor.GetConverter(type).ConvertFrom(null, System.Globalization.CultureInfo.InvariantCulture, value)!;
             }
         }
+    }
+
+    /// <summary>Settings given in code: keys and values.</summary>
+    public class DynamicSettings
+    {
+        public Dictionary<string, object?> Values { get; } = new();
+
+        public DynamicSettings Update(string key, object? value)
+        {
+            Values[key] = value;
+            return this;
+        }
+    }
+
+    public class MemorySettingsSource(DynamicSettings settings)
+    {
+        public DynamicSettings Settings { get; } = settings;
+    }
+
+    /// <summary>Writes changed settings to the settings file at <see cref="Path"/>.</summary>
+    public class SettingsFileUpdater(string path, bool createIfMissing)
+    {
+        public string Path { get; } = path;
+
+        public bool CreateIfMissing { get; } = createIfMissing;
     }
 
     public static class SettingsDirectories
