@@ -37,7 +37,7 @@ public static class MtcRun
         var startup = new MtcStartupArguments(args);
         var lines = new List<string>();
         Output.Outs.Clear();
-        Output.Outs.Add(new Capture(lines));
+        Output.Outs.Add(new OutputText(lines.Add));
 
         // Program.InitializeOutput for the console (the method itself also names the WPF window).
         var settings = new GlobalAppSettings();
@@ -76,20 +76,5 @@ public static class MtcRun
         }
 
         return (string.Join("\n", lines), result);
-    }
-
-    private sealed class Capture(List<string> lines) : IOutput
-    {
-        private readonly OutputText _text = new(lines.Add);
-
-        public void WriteLine(string format, params object[] args) => _text.WriteLine(format, args);
-
-        public void StartBuffer() => _text.StartBuffer();
-
-        public void FlushBuffer() => _text.FlushBuffer();
-
-        public void SetConsoleMode(bool consoleMode)
-        {
-        }
     }
 }

@@ -34,10 +34,6 @@ namespace Finkit.ManicTime.Shared.AppSettings
                 _readOnlySources.Add(source);
         }
 
-        public string? SettingsPath { get; private set; }
-
-        public SettingsFileUpdater? FileUpdater { get; private set; }
-
         /// <summary>The Windows client's defaults: the directories that the settings don't name keep their defaults.</summary>
         public void SetWinClientDefaults()
         {
@@ -46,14 +42,16 @@ namespace Finkit.ManicTime.Shared.AppSettings
         /// <summary>Reads no settings file here; the settings stay those set in memory.</summary>
         public void InitializeSettings(IServiceProvider services, DynamicSettings defaults, string settingsPath, Func<byte[]?> readProtectedDefaults, out bool created)
         {
-            SettingsPath = settingsPath;
             lock (_values)
                 foreach (var (key, value) in defaults.Values)
                     _values.TryAdd(key, value);
             created = false;
         }
 
-        public void InitializeP(SettingsFileUpdater fileUpdater) => FileUpdater = fileUpdater;
+        /// <summary>Settings are not written back to a file here.</summary>
+        public void InitializeP(SettingsFileUpdater fileUpdater)
+        {
+        }
 
         public void Set(string key, object? value)
         {

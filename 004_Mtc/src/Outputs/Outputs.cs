@@ -20,17 +20,18 @@ public interface IOutput
 }
 
 /// <summary>
-/// Formats an output's lines and gathers buffered ones into one block. A line with arguments goes
-/// through string.Format; one without is written as it is, since its text may hold braces.
+/// An output that formats its lines and gathers buffered ones into one block for its sink. A line
+/// with arguments goes through string.Format; one without is written as it is, since its text may
+/// hold braces.
 /// </summary>
-public class OutputText(Action<string> write)
+public class OutputText(Action<string> write) : IOutput
 {
     private StringBuilder _buffer;
 
     public static string Format(string format, object[] args)
         => args == null || args.Length == 0 ? format : string.Format(format, args);
 
-    public void WriteLine(string format, object[] args)
+    public void WriteLine(string format, params object[] args)
     {
         var line = Format(format, args);
         lock (this)
@@ -64,35 +65,13 @@ public class OutputText(Action<string> write)
 
         write(block);
     }
-}
 
-public class ConsoleOutput : IOutput
-{
-    private readonly OutputText _text = new(Console.WriteLine);
-
-    public void WriteLine(string format, params object[] args) => _text.WriteLine(format, args);
-
-    public void StartBuffer() => _text.StartBuffer();
-
-    public void FlushBuffer() => _text.FlushBuffer();
-
-    public void SetConsoleMode(bool consoleMode)
+    public virtual void SetConsoleMode(bool consoleMode)
     {
     }
 }
+
+public class ConsoleOutput() : OutputText(Console.WriteLine);
 
 /// <summary>Writes the output to the application log too.</summary>
-public class ApplicationLogOutput : IOutput
-{
-    private readonly OutputText _text = new(block => ApplicationLog.WriteInfo("{0}", block));
-
-    public void WriteLine(string format, params object[] args) => _text.WriteLine(format, args);
-
-    public void StartBuffer() => _text.StartBuffer();
-
-    public void FlushBuffer() => _text.FlushBuffer();
-
-    public void SetConsoleMode(bool consoleMode)
-    {
-    }
-}
+public class ApplicationLogOutput() : OutputText(block => ApplicationLog.WriteInfo("{0}", block));
