@@ -1,7 +1,9 @@
 using ClientPlugins.Timelines.ExchangeCalendar;
 using ClientPlugins.Timelines.ExchangeCalendar.Wizard;
 using Finkit.ManicTime.Client.Timelines.Messaging;
+using Finkit.ManicTime.Client.Views.DayView;
 using Finkit.ManicTime.Plugins.Activities;
+using Finkit.ManicTime.Plugins.Timelines;
 using Finkit.ManicTime.Shared.DayStartShifting;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -57,6 +59,16 @@ public class ExchangeCalendarTests
         var (day8, _) = host.Host.LoadDayView(Timeline(host), new DateTime(2026, 12, 8, 12, 0, 0), new DateTime(2026, 12, 8, 13, 0, 0));
         Assert.Equal(["12-08 00:00-12-09 00:00 exchange-calendar Conference @ Berlin inactive", "12-08 23:00-12-09 00:00 exchange-calendar Night deploy"],
             day8!.Activities.Select(Line));
+
+        // Two timelines: one callback each, with that timeline's own result.
+        var timelines = new[] { Timeline(host), Timeline(host) };
+        var calls = new List<Dictionary<Timeline, DayViewLoadResult>>();
+        using var done = new CountdownEvent(2);
+        host.Host.SourceTypes.DayViewLoaders[TypeName].BeginLoad(timelines.ToDictionary(t => (Timeline)t, t => new object()),
+            new DateTime(2026, 12, 7, 10, 0, 0), new DateTime(2026, 12, 7, 20, 0, 0), (results, _) => { lock (calls) calls.Add(results); done.Signal(); });
+        Assert.True(done.Wait(TimeSpan.FromSeconds(30)));
+        Assert.Equal(timelines, calls.Select(c => c.Keys.Single()));
+        Assert.All(calls, c => Assert.Equal(3, c.Values.Single().Activities.Length));
     }
 
     [Fact]
@@ -77,6 +89,8 @@ public class ExchangeCalendarTests
 
         var error = Assert.ThrowsAny<Exception>(() => host.Host.FetchActivities(Timeline(host, validUntilUtc: null), new DateOnly(2026, 12, 8), new DateOnly(2026, 12, 8)));
         Assert.Contains("missing credentials", error.Message);
+        var (_, loadError) = host.Host.LoadDayView(Timeline(host, validUntilUtc: null), new DateTime(2026, 12, 8), new DateTime(2026, 12, 9));
+        Assert.Contains("missing credentials", loadError!.Message);
     }
 
     [Fact]

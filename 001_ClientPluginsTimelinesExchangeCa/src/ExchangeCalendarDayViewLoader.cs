@@ -46,24 +46,29 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                     return;
                 }
 
-                // Each pass returns from the method or completes it after a single callback, so
-                // only the first key's events are fetched. The result is then applied to every
-                // timeline.
+                // One callback per timeline, with that timeline's own events.
                 foreach (var timeline in timelinesWithTimestamps.Keys)
                 {
-                    // Both bounds are rounded to the start of their day, so a range within one day
-                    // gives equal start and end values.
-                    var activities = _office365CalenderService.GetCalendarEvents(timeline, () => _timelineEntityFactory.Create<Group>(timeline), () => _timelineEntityFactory.Create<Activity>(timeline), _credentials, (int) TimeHelper.ToStartTime(fromLocalTime.AsDayId()), (int) TimeHelper.ToStartTime(toLocalTime.AsDayId()), string.Empty, _iIpe, _globalAppSettings);
-                    if (activities == null || activities.Count == 0)
+                    try
                     {
-                        // A null or empty result reports null for every timeline rather than an
-                        // empty DayViewLoadResult.
-                        onLoadComplete(timelinesWithTimestamps.Keys.ToDictionary(a => a, a => (DayViewLoadResult)null), null);
-                        return;
+                        // Both bounds are rounded to the start of their day, so a range within one day
+                        // gives equal start and end values.
+                        var activities = _office365CalenderService.GetCalendarEvents(timeline, () => _timelineEntityFactory.Create<Group>(timeline), () => _timelineEntityFactory.Create<Activity>(timeline), _credentials, (int) TimeHelper.ToStartTime(fromLocalTime.AsDayId()), (int) TimeHelper.ToStartTime(toLocalTime.AsDayId()), string.Empty, _iIpe, _globalAppSettings);
+                        if (activities == null || activities.Count == 0)
+                        {
+                            // A null or empty result reports null for the timeline rather than an
+                            // empty DayViewLoadResult.
+                            onLoadComplete(new[] { timeline }.ToDictionary(a => a, a => (DayViewLoadResult)null), null);
+                            continue;
+                        }
+                        var activityArray = activities.ToArray();
+                        onLoadComplete(new[] { timeline }.ToDictionary(a => a, _ => new DayViewLoadResult(activityArray, new Folder[0], null)), null);
                     }
-                    // One array is shared by all timelines' results.
-                    var activityArray = activities.ToArray();
-                    onLoadComplete(timelinesWithTimestamps.Keys.ToDictionary(a => a, _ => new DayViewLoadResult(activityArray, new Folder[0], null)), null);
+                    catch (Exception ex)
+                    {
+                        // A failed timeline is reported with a null result and its exception.
+                        onLoadComplete(new[] { timeline }.ToDictionary(a => a, a => (DayViewLoadResult)null), ex);
+                    }
                 }
             });
         }

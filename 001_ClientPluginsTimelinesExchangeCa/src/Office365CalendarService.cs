@@ -126,7 +126,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                 }
                 else
                 {
-                    await authentication.RefreshTokenSilentlyAsync(true);
+                    await authentication.RefreshTokenSilentlyAsync(false);
                 }
 
                 // With no timeline the renewed token stays only in the shared credentials and is

@@ -38,8 +38,17 @@ public class ExchangeCalendarService
             MaxEntriesReturnedSpecified = true,
         };
 
-        var result = GetCalendarItemsInternal(exchangeService, calendarView);
-        return result;
+        try
+        {
+            var result = GetCalendarItemsInternal(exchangeService, calendarView);
+            exchangeService.Close();
+            return result;
+        }
+        catch
+        {
+            exchangeService.Abort();
+            throw;
+        }
     }
 
     private static IEnumerable<Exchange365WS.CalendarItemType> GetCalendarItemsInternal(Exchange365WS.ExchangeServicePortTypeClient exchangeService, Exchange365WS.CalendarViewType calendarView)
