@@ -1,5 +1,6 @@
 using ClientPlugins.Timelines.GoogleCalendar;
 using ClientPlugins.Timelines.GoogleCalendar.Wizard;
+using Finkit.ManicTime.Client.Views;
 using Finkit.ManicTime.Plugins.Activities;
 using Finkit.ManicTime.Shared.DayStartShifting;
 using Google.Apis.Calendar.v3.Data;
@@ -34,7 +35,16 @@ public class GoogleCalendarTests
         Assert.IsType<GoogleCalendarTimeline>(host.Host.TimelineTypes.Create(TypeName, TypeName));
         Assert.IsType<GoogleCalendarDayViewLoader>(host.Host.SourceTypes.DayViewLoaders[TypeName]);
         Assert.IsType<GoogleCalendarActivityFetcher>(host.Host.SourceTypes.ActivityFetchers[TypeName]);
-        Assert.IsType<AddGoogleCalendarTimelineViewModel>(host.Host.SourceTypes.AddTimelineViewModelFactories[GoogleCalendarPlugin.SourceTypeName]());
+        var wizard = Assert.IsType<AddGoogleCalendarTimelineViewModel>(host.Host.SourceTypes.AddTimelineViewModelFactories[GoogleCalendarPlugin.SourceTypeName]());
+
+        // Editing a timeline whose calendar list can't be read shows the error.
+        wizard.State = new TimelineEditorWizardState { EditedTimeline = Timeline(host, accessToken: "") };
+        var shown = new TaskCompletionSource();
+        wizard.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(wizard.Error)) shown.TrySetResult(); };
+        Task.Run(() => wizard.OnViewLoaded(false));
+        Assert.True(shown.Task.Wait(TimeSpan.FromSeconds(30)));
+        Assert.NotNull(wizard.Error);
+        Assert.False(wizard.ConnectionSuccessful);
     }
 
     [Fact]

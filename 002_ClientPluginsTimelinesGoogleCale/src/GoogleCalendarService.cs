@@ -48,7 +48,7 @@ public class GoogleCalendarService
       HttpClientInitializer = credential,
       ApplicationName = StringResolver.GetString(21216)
     };
-    var service = new CalendarService(initializer);
+    using var service = new CalendarService(initializer);
     var colorsRequest = service.Colors.Get();
     var colors = await colorsRequest.ExecuteAsync();
     CalendarColors = colors.Calendar;
@@ -99,7 +99,7 @@ public class GoogleCalendarService
       HttpClientInitializer = credential,
       ApplicationName = StringResolver.GetString(21382)
     };
-    CalendarService service = new CalendarService(initializer);
+    using CalendarService service = new CalendarService(initializer);
     // Only the first page of the calendar list is read, so calendars on later pages are not
     // considered.
     IEnumerable<CalendarListEntry> enumerable = (await service.CalendarList.List().ExecuteAsync()).Items.Where(a => calendarIds == null || calendarIds.Contains(a.Id));
@@ -139,7 +139,7 @@ public class GoogleCalendarService
       HttpClientInitializer = credential,
       ApplicationName = StringResolver.GetString(21326)
     };
-    CalendarService service = new CalendarService(initializer);
+    using CalendarService service = new CalendarService(initializer);
     CalendarList items = await service.CalendarList.List().ExecuteAsync();
     // Calendars are listed unchecked; selection is left to the user.
     IEnumerable<GoogleCalendarListItem> enumerable = items.Items.Select(i => new GoogleCalendarListItem

@@ -135,7 +135,14 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
                 Title = string.IsNullOrEmpty(State.EditedTimeline?.DisplayName)
                     ? Translation.Current["GoogleCalendar.GoogleCalendarTimelineFeedName"]
                     : State.EditedTimeline?.DisplayName;
-                await RefreshCalendarList();
+                try
+                {
+                    await RefreshCalendarList();
+                }
+                catch (Exception ex)
+                {
+                    Error = ex;
+                }
             }
 
             // Sign-in is offered only for a new timeline; an edited one reuses its stored key.
@@ -144,6 +151,8 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
 
         private async void OnAuthorize()
         {
+            // Clears the previous outcome, so a retry does not show a stale error.
+            Error = null;
             IsRefreshing = true;
 
             try
@@ -244,13 +253,14 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
             // Saved timelines refresh every 10 minutes.
             editedTimeline.UpdateInterval = TimeSpan.FromMinutes(10);
 
-            var checkedCalendars = CalendarList.Where(c => c.IsChecked).ToArray();
+            // A calendar list that failed to load counts as no calendar checked.
+            var checkedCalendars = (CalendarList ?? new GoogleCalendarListItem[0]).Where(c => c.IsChecked).ToArray();
 
             // At least one calendar must be checked; otherwise the error is shown and the page
             // stays.
             if (!checkedCalendars.Any())
             {
-                Error = new ArgumentException("GoogleCalendartWizard.CalendarValidation.Error");
+                Error = new ArgumentException(Translation.Current["GoogleCalendartWizard.CalendarValidation.Error"]);
                 ConnectionStatusVisible = true;
                 return false;
             }
