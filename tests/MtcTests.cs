@@ -72,6 +72,7 @@ public class MtcTests : IDisposable
     private string Zip(params (string name, string text)[] entries)
     {
         var path = Path.Combine(_temp, "backup.zip");
+        File.Delete(path);
         using var zip = ZipFile.Open(path, ZipArchiveMode.Create);
         foreach (var (name, text) in entries)
             using (var writer = new StreamWriter(zip.CreateEntry(name).Open()))
@@ -113,6 +114,15 @@ public class MtcTests : IDisposable
         Assert.Contains("Current databases moved back to original location.", noCore);
         Assert.Contains("Error restoring data: Invalid Backup data, core database not found.", noCore);
         Assert.Equal(("old core", "old reports"), (File.ReadAllText(Core), File.ReadAllText(Reports)));
+
+        // A damaged reports entry, after the core database was restored: both old ones come back.
+        var damaged = Zip(("ManicTimeCore.db", "new core"), ("ManicTimeReports.db", "new reports"));
+        var bytes = File.ReadAllBytes(damaged);
+        bytes[bytes.AsSpan().IndexOf("ManicTimeReports.db"u8) + 19] = 0b111; // a deflate block of the reserved type
+        File.WriteAllBytes(damaged, bytes);
+        var (broken, _) = Run("restore", damaged, "/d:" + _data, "/t:" + _temp);
+        Assert.Contains("Current databases moved back to original location.", broken);
+        Assert.Equal(("old core", "old reports"), (File.ReadAllText(Core), File.ReadAllText(Reports)));
     }
 
     [Fact]
@@ -128,9 +138,13 @@ public class MtcTests : IDisposable
         Assert.False(result!.WaitForCloseButton);
         Assert.Equal("core", File.ReadAllText(Core));
         Assert.Equal("core", File.ReadAllText(Path.Combine(_temp, "ManicTimeCore.db.Backup")));
-        Assert.False(File.Exists(Reports));
-        Assert.Equal("reports", File.ReadAllText(Path.Combine(_temp, "ManicTimeReports.db.Backup")));
+        Assert.Equal("reports", File.ReadAllText(Reports));
+        Assert.False(File.Exists(Path.Combine(_temp, "ManicTimeReports.db.Backup")));
         Assert.False(File.Exists(Path.Combine(_temp, "ManicTimeCore.db.ResetDatabaseIds")));
+
+        // Copies that can't be made stop the run before the command.
+        Assert.Throws<DirectoryNotFoundException>(() => Run("resetdb", "/d:" + _data, "/t:" + Path.Combine(_temp, "missing")));
+        Assert.Equal(("core", "reports"), (File.ReadAllText(Core), File.ReadAllText(Reports)));
     }
 
     [Fact]

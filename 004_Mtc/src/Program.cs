@@ -128,7 +128,8 @@ internal class Program
                             // processes to exit. It is set again after AllowClose, and only for
                             // commands that allow cancelling.
                             _outputWindow.SetCancellationAction(() => cancellationTokenSource.Cancel());
-                            ProcessHelper.WaitForProcessShutdownAsync(waitProcessIds, cancellationTokenSource.Token).Wait();
+                            // A cancel is thrown unwrapped, so the task ends as cancelled.
+                            ProcessHelper.WaitForProcessShutdownAsync(waitProcessIds, cancellationTokenSource.Token).GetAwaiter().GetResult();
                             
                             if (!string.IsNullOrEmpty(commandAttributes.DisplayText))
                             {
@@ -141,8 +142,8 @@ internal class Program
                             }
                             catch (Exception e)
                             {
+                                // The continuation stops the services and disposes the context.
                                 Output.WriteLine($"Error starting services\n{e}");
-                                DisposeStartupServices(null, CancellationToken.None).WaitAsync(TimeSpan.FromSeconds(10)).Wait();
                                 throw;
                             }
                             
@@ -161,8 +162,22 @@ internal class Program
                         }, cancellationTokenSource.Token)
                         .ContinueWith(t =>
                         {
-                            // On failure the method returns here, so startup services are not
-                            // stopped and the database context is not disposed on this path.
+                            try
+                            {
+                                // Null commandResult (failure or cancel) makes the context discard
+                                // the temporary copies instead of restoring them. If stopping takes
+                                // longer than 10 seconds, WaitAsync throws a TimeoutException,
+                                // which is logged here.
+                                DisposeStartupServices(commandResult, CancellationToken.None).WaitAsync(TimeSpan.FromSeconds(10)).Wait();
+                            }
+                            catch (Exception e)
+                            {
+                                ApplicationLog.WriteError(e);
+                                Output.WriteLine(e.ToString());
+                            }
+
+                            // On failure the method returns here, after the startup services were
+                            // stopped and the database context disposed above.
                             if (t.Exception != null)
                             {
                                 ApplicationLog.WriteError(t.Exception);
@@ -174,20 +189,6 @@ internal class Program
                                 _outputWindow.AllowClose();
 
                                 return;
-                            }
-
-                            try
-                            {
-                                // Null commandResult (cancel) makes the context discard the
-                                // temporary copies instead of restoring them. If stopping takes
-                                // longer than 10 seconds, WaitAsync throws a TimeoutException,
-                                // which is logged here.
-                                DisposeStartupServices(commandResult, CancellationToken.None).WaitAsync(TimeSpan.FromSeconds(10)).Wait();
-                            }
-                            catch (Exception e)
-                            {
-                                ApplicationLog.WriteError(e);
-                                Output.WriteLine(e.ToString());
                             }
 
                             if (t.IsCanceled)
@@ -226,7 +227,8 @@ internal class Program
 
                     try
                     {
-                        ProcessHelper.WaitForProcessShutdownAsync(waitProcessIds, cancellationTokenSource.Token).Wait();
+                        // A cancel is thrown unwrapped, so the filter below reports it.
+                        ProcessHelper.WaitForProcessShutdownAsync(waitProcessIds, cancellationTokenSource.Token).GetAwaiter().GetResult();
 
                         if (!string.IsNullOrEmpty(commandAttributes.DisplayText))
                         {
@@ -239,8 +241,8 @@ internal class Program
                         }
                         catch (Exception e)
                         {
+                            // The finally block stops the services and disposes the context.
                             Output.WriteLine($"Error starting services\n{e}");
-                            DisposeStartupServices(null, CancellationToken.None).WaitAsync(TimeSpan.FromSeconds(10)).Wait();
                             throw;
                         }
 
@@ -560,9 +562,11 @@ internal class Program
         {
             // The original is first moved aside to a free ".Backup" name, then the temporary copy
             // is moved into its place. If that move fails, the backup is moved back before the
-            // exception is rethrown.
+            // exception is rethrown. Without a temporary copy to restore, the original stays.
             void RestoreDatabase(string sourcePath, string tempPath, bool restoreFromTemp)
             {
+                if (!(File.Exists(tempPath) & restoreFromTemp)) return;
+
                 var fileName = Path.GetFileName(sourcePath);
                 var backupPath = PathGenerator.GetNextFreeFilePath(Path.Combine(temporaryDirectory, fileName), ".Backup");
                 File.Move(sourcePath, backupPath);
@@ -628,10 +632,10 @@ internal class Program
                 + e.Message
                 + "\nSee log for more details:\n"
                 + logsDirectory);
-            // If copying fails, the context is disposed at once so partial copies are deleted. The
-            // same context is still returned, and the command then runs against whatever temporary
-            // files remain.
+            // If copying fails, the context is disposed at once so partial copies are deleted, and
+            // the error ends the run before the command starts.
             disposeContext.Dispose();
+            throw;
         }
 
         return (commandExecutionContext, disposeContext);

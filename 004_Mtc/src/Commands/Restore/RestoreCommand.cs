@@ -189,11 +189,11 @@ Example:  mtc restore c:\backup\ManicTime.zip";
             }
             catch (Exception)
             {
-                // move back old database to original location
-                File.Move(temporaryDatabasePath, databasePath);
+                // move back old database to original location, over what was restored of it
+                File.Move(temporaryDatabasePath, databasePath, true);
                 if (File.Exists(temporaryReportsDatabasePath))
                 {
-                    File.Move(temporaryReportsDatabasePath, reportsDatabasePath);
+                    File.Move(temporaryReportsDatabasePath, reportsDatabasePath, true);
                 }
 
                 Output.WriteLine("Current databases moved back to original location.");
@@ -336,8 +336,8 @@ Example:  mtc restore c:\backup\ManicTime.zip";
 
     /// <summary>
     /// Returns false when the core database is missing or its move fails without throwing. The
-    /// reports database is optional. Moves done before a false return are undone in the finally
-    /// block.
+    /// reports database is optional. Moves done before a false return or a throw are undone in the
+    /// finally block.
     /// </summary>
     private static bool TryMoveDatabases(
         string databasePath,
@@ -373,6 +373,11 @@ Example:  mtc restore c:\backup\ManicTime.zip";
 
                 movedReportsDatabasePath = temporaryReportsDatabasePath;
             }
+        }
+        catch
+        {
+            restore = true;
+            throw;
         }
         finally
         {
