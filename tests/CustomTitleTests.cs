@@ -115,12 +115,15 @@ public class JumpListTests
         JumpListFile.Write(Path.Combine(JumpListFile.Folder, "1b4dd67f29cb1962.automaticDestinations-ms"), 4,
             ("/home/me/old/report.txt", DateTime.Now.AddDays(-2)),
             ("/home/me/docs/report.txt", DateTime.Now.AddHours(-1)),
-            ("/home/me/docs/other.txt", DateTime.Now));
+            ("/home/me/docs/other.txt", DateTime.Now),
+            ("/home/me/site/index.html", DateTime.Now.AddHours(-2)));
         using var host = new TestHost();
 
         Assert.Equal("report.txt", host.Host.GetDocument(Window("notepad", "report.txt - Notepad"))!.DocumentName);
         host.Settings.Set(EnabledKey, "true");
         Assert.Equal("/home/me/docs/report.txt", host.Host.GetDocument(Window("notepad", "report.txt - Notepad", handle: 2))!.DocumentName);
+        // A name that is a folder: the file directly in it.
+        Assert.Equal("/home/me/site/index.html", host.Host.GetDocument(Window("notepad", "site - Notepad", handle: 3))!.DocumentName);
     }
 
     [Fact]

@@ -353,9 +353,8 @@ namespace Plugins.CustomTitle
                         content = File.ReadAllText(filename, Encoding.UTF8);
                 });
 
-                // Splits only on the platform newline, so a file with other line endings may leave
-                // a stray '\r' on each line; the Trim calls remove it from the fields.
-                String[] lines = content.Split(new String[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries);
+                // Splits on Windows or Unix line endings.
+                String[] lines = content.Split(new String[] { "\r\n", "\n" }, StringSplitOptions.RemoveEmptyEntries);
 
                 // Lines starting with "//" are comments. A line needs a tab after its first
                 // character; a line starting with a tab has no process name and is dropped.

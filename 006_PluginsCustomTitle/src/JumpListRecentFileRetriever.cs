@@ -136,6 +136,7 @@ public partial class JumpListRecentFileRetriever
                     {
                         path = x.recentFile.Path,
                         name = Path.GetFileName(x.recentFile.Path),
+                        folder = Path.GetFileName(Path.GetDirectoryName(x.recentFile.Path)),
                         modified = x.recentFile.LastModified,
                         x.AppId
                     };
@@ -148,7 +149,8 @@ public partial class JumpListRecentFileRetriever
             .Where(x => x is not null)
             .OrderByDescending(x => x!.modified)
             .ToArray()
-            .FirstOrDefault(x => IsDirectChildPath(x!.name, processName));
+            // The file itself, or a file directly in a folder of that name.
+            .FirstOrDefault(x => IsDirectChildPath(x!.name, processName) || IsDirectChildPath(x.folder + @"\" + x.name, processName));
 
         return (mostRecent?.AppId, mostRecent?.path, mostRecent?.modified);
     }
