@@ -176,8 +176,8 @@ namespace ClientPlugins.Timelines.OutlookCalendar
 
                 // The filter keeps items that overlap [from, to]: an item starting before "to" and
                 // ending after "from". Dates are formatted with the current culture's short "g"
-                // pattern, which drops seconds, so the in-loop check below repeats the comparison
-                // exactly.
+                // pattern, which drops seconds, so the in-loop check below compares exactly, and
+                // drops items that only touch the range.
                 string filter = $"[Start] <= \"{to.ToString("g")}\" AND [End] >= \"{from.ToString("g")}\"";
 
                 foreach (var outlookCalendar in outlookCalendars)
@@ -216,7 +216,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                         // items are dropped. All-day items are kept only when their unshifted
                         // start is on or before the shifted start date of "from", so an all-day
                         // event that begins later in a multi-day range is skipped.
-                        if ((!allDayEvent && start <= to && end >= from && start < end) || (allDayEvent && DateTimeHelper.FromUnshiftedDateTime(start) <= from.AsStartDate(dayStartShift)))
+                        if ((!allDayEvent && start < to && end > from && start < end) || (allDayEvent && DateTimeHelper.FromUnshiftedDateTime(start) <= from.AsStartDate(dayStartShift)))
                         {
                             string name = item.Subject.ToString();
                             string location = item.Location.ToString();
@@ -285,6 +285,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                         Marshal.ReleaseComObject(item);
                         item = restrictedItems.GetNext();
                     }
+                    Marshal.ReleaseComObject(restrictedItems);
                     Marshal.ReleaseComObject(calendar);
                     Marshal.ReleaseComObject(folder);
                 }
