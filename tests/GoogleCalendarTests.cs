@@ -39,10 +39,10 @@ public class GoogleCalendarTests
 
         // Editing a timeline whose calendar list can't be read shows the error.
         wizard.State = new TimelineEditorWizardState { EditedTimeline = Timeline(host, accessToken: "") };
-        var shown = new TaskCompletionSource();
-        wizard.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(wizard.Error)) shown.TrySetResult(); };
+        using var shown = new ManualResetEventSlim();
+        wizard.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(wizard.Error)) shown.Set(); };
         Task.Run(() => wizard.OnViewLoaded(false));
-        Assert.True(shown.Task.Wait(TimeSpan.FromSeconds(30)));
+        Assert.True(shown.Wait(TimeSpan.FromSeconds(30)));
         Assert.NotNull(wizard.Error);
         Assert.False(wizard.ConnectionSuccessful);
     }
