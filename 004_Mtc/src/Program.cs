@@ -573,10 +573,7 @@ internal class Program
                 
                 try
                 {
-                    if (File.Exists(tempPath) & restoreFromTemp)
-                    {
-                        File.Move(tempPath, sourcePath);
-                    }
+                    File.Move(tempPath, sourcePath);
                 }
                 catch (Exception e)
                 {
