@@ -48,9 +48,9 @@ namespace ClientPlugins.Timelines.OutlookCalendar
                     timelineTyped.UseCategories,
                     () => timelineEntityFactory.Create<Group>(timelineTyped),
                     () => timelineEntityFactory.Create<Activity>(timelineTyped),
-                    start.AsStartDateTime((TimeSpan)shift),
-                    (start + 1).AsStartDateTime((TimeSpan)shift),
-                    (TimeSpan)shift
+                    start.AsStartDateTime(shift),
+                    (start + 1).AsStartDateTime(shift),
+                    shift
                 );
 
                 // Within one day, entries are sorted by end time, latest first, matching the day

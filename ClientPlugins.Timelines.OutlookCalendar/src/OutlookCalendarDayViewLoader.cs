@@ -52,7 +52,7 @@ public class OutlookCalendarDayViewLoader : IDayViewLoader
                             () => timelineEntityFactory.Create<Activity>(t),
                             fromLocalTime,
                             toLocalTime,
-                            (TimeSpan)globalAppSettings.GetSnapshot().GetDayStartShift()
+                            globalAppSettings.GetSnapshot().GetDayStartShift()
                         );
 
                         onLoadComplete.Invoke

@@ -1,12 +1,12 @@
 
 namespace ClientPlugins.Timelines.OutlookCalendar
 {
+    /// <summary>
+    /// Plain settings holder; Color is kept as an int and OutlookCalendarId identifies the
+    /// calendar, so all three values round-trip through timeline properties.
+    /// </summary>
     public class OutlookCalendar
     {
-        /// <summary>
-        /// Plain settings holder; Color is kept as an int and OutlookCalendarId identifies the
-        /// calendar, so all three values round-trip through timeline properties.
-        /// </summary>
         string _name;
 
         int _color;

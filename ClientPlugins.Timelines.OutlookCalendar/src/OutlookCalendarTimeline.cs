@@ -12,13 +12,13 @@ namespace ClientPlugins.Timelines.OutlookCalendar
             {
                 // A missing or null stored value yields a new empty list that is written back, so
                 // later additions to the returned list persist in Properties.
-                var OutlookCalendars = GetPropertyValueOrDefault<List<OutlookCalendar>>("OutlookCalendars");
-                if (OutlookCalendars == null)
+                var outlookCalendars = GetPropertyValueOrDefault<List<OutlookCalendar>>("OutlookCalendars");
+                if (outlookCalendars == null)
                 {
-                    OutlookCalendars = this.OutlookCalendars = new List<OutlookCalendar>();
+                    outlookCalendars = OutlookCalendars = new List<OutlookCalendar>();
                 }
 
-                return OutlookCalendars;
+                return outlookCalendars;
             }
             // Stores the list reference itself; callers mutating it afterwards change the stored
             // settings.
@@ -31,15 +31,15 @@ namespace ClientPlugins.Timelines.OutlookCalendar
             {
                 // Read as a nullable bool so an absent setting can be told apart from an explicit
                 // false.
-                var UseCategories = GetPropertyValueOrDefault<bool?>("UseCategories");
-                if (UseCategories == null)
+                var useCategories = GetPropertyValueOrDefault<bool?>("UseCategories");
+                if (useCategories == null)
                 {
                     // Writes false back into Properties so the default is saved with the timeline.
-                    this.UseCategories = (bool)(UseCategories = false);
-                    return UseCategories.Value;
+                    UseCategories = (bool)(useCategories = false);
+                    return useCategories.Value;
                 }
 
-                return UseCategories.Value;
+                return useCategories.Value;
             }
             set => Properties["UseCategories"] = value;
         }

@@ -24,7 +24,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar.Wizard
         private readonly GlobalAppSettings globalAppSettings;
 
         private string updateInterval;
-        private string name;
+        private string title;
         private List<OutlookCalendarModelItem> outlookCalendars;
         private bool connectionStatusVisible;
         private Exception error;
@@ -41,11 +41,11 @@ namespace ClientPlugins.Timelines.OutlookCalendar.Wizard
         }
         public string Title
         {
-            get { return name; }
+            get { return title; }
             set
             {
-                if (name == value) return;
-                name = value;
+                if (title == value) return;
+                title = value;
                 OnPropertyChanged(nameof(Title));
             }
         }
@@ -146,7 +146,7 @@ namespace ClientPlugins.Timelines.OutlookCalendar.Wizard
                     // A blank or non-numeric interval is reset to 300 seconds here, so the
                     // int.Parse in TestConnection never sees text that fails to parse. Text that
                     // parses but is zero or negative is not caught here.
-                    if (string.IsNullOrEmpty(UpdateInterval) || System.Int32.TryParse(UpdateInterval, out int n) == false)
+                    if (string.IsNullOrEmpty(UpdateInterval) || !int.TryParse(UpdateInterval, out _))
                     {
                         UpdateInterval = "300"; //defaultni
                     }
