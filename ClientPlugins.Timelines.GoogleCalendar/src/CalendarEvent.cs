@@ -28,7 +28,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar
 		/// </summary>
 		public static CalendarEvent FromGoogleEvent(Event googleEvent)
 		{
-			CalendarEvent calendarEvent = new CalendarEvent
+			return new CalendarEvent
 			{
 				Id = googleEvent.Id,
 				Summary = googleEvent.Summary,
@@ -38,7 +38,6 @@ namespace ClientPlugins.Timelines.GoogleCalendar
 				StartTime = googleEvent.Start.DateTime != null ? googleEvent.Start.DateTime.Value : DateTime.ParseExact(googleEvent.Start.Date, "yyyy-MM-dd", CultureInfo.InvariantCulture),
 				EndTime = googleEvent.End.DateTime != null ? googleEvent.End.DateTime.Value : DateTime.ParseExact(googleEvent.End.Date, "yyyy-MM-dd", CultureInfo.InvariantCulture)
 			};
-			return calendarEvent;
 		}
 	}
 }

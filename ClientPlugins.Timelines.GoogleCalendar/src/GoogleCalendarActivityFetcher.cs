@@ -45,15 +45,15 @@ public class GoogleCalendarActivityFetcher : IActivityFetcher
   {
     // The shift is read once per call, so every day in the range uses the same day start even if
     // the setting changes while enumerating.
-    DayStartShift shift = this.globalAppSettings.GetSnapshot(null, false).GetDayStartShift();
+    DayStartShift shift = globalAppSettings.GetSnapshot(null, false).GetDayStartShift();
     // Walks from endDate down to startDate inclusive; if startDate is greater than endDate nothing
     // is yielded.
     for (int day = endDate; day >= startDate; --day)
     {
       // Each day spans from its shifted start to the next day's shifted start, so events are
       // fetched per day and sorted only within that day.
-      IOrderedEnumerable<Activity> source = this.googleCalendarImporter.GetEvents(((GoogleCalendarTimeline) timeline).TimelineKey, (Func<Group>) (() => this.timelineEntityFactory.Create<Group>(timeline)), (Func<Activity>) (() => this.timelineEntityFactory.Create<Activity>(timeline)), ((GoogleCalendarTimeline) timeline).CalendarsToShow, WindowsDayStartShiftHelper.AsStartDateTime(day, (TimeSpan) shift), WindowsDayStartShiftHelper.AsStartDateTime(day + 1, (TimeSpan) shift)).OrderByDescending<Activity, DateTimeOffset>((Func<Activity, DateTimeOffset>) (a => a.EndTime));
-      foreach (Activity activity in (IEnumerable<Activity>) source)
+      IOrderedEnumerable<Activity> source = googleCalendarImporter.GetEvents(((GoogleCalendarTimeline) timeline).TimelineKey, () => timelineEntityFactory.Create<Group>(timeline), () => timelineEntityFactory.Create<Activity>(timeline), ((GoogleCalendarTimeline) timeline).CalendarsToShow, day.AsStartDateTime(shift), (day + 1).AsStartDateTime(shift)).OrderByDescending(a => a.EndTime);
+      foreach (Activity activity in source)
         yield return activity;
     }
   }

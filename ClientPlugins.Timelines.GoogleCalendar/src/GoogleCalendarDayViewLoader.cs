@@ -37,31 +37,23 @@ public class GoogleCalendarDayViewLoader : IDayViewLoader
     Action<Dictionary<Timeline, DayViewLoadResult?>, Exception?> onLoadComplete)
   {
     // onLoadComplete runs on the worker thread, not on the caller's thread.
-    ThreadHelper.QueueUserWorkItem((Action) (() =>
+    ThreadHelper.QueueUserWorkItem(() =>
     {
       try
       {
-        foreach (Timeline timeline1 in timelinesWithTimestamps.Keys)
+        foreach (Timeline timeline in timelinesWithTimestamps.Keys)
         {
-          // Copy of the loop variable that the Group and Activity factory lambdas capture.
-          Timeline timeline = timeline1;
           try
           {
             // One callback per timeline with a single-entry dictionary, so a failing timeline does
             // not stop the others from loading.
-            onLoadComplete(new Timeline[1]
-            {
-              timeline
-            }.ToDictionary<Timeline, Timeline, DayViewLoadResult?>((Func<Timeline, Timeline>) (a => a), (Func<Timeline, DayViewLoadResult?>) (a => new DayViewLoadResult(this.googleCalendarImporter.GetEvents(((GoogleCalendarTimeline) a).TimelineKey, (Func<Group>) (() => this.timelineEntityFactory.Create<Group>(timeline)), (Func<Activity>) (() => this.timelineEntityFactory.Create<Activity>(timeline)), ((GoogleCalendarTimeline) a).CalendarsToShow, fromLocalTime, toLocalTime), new Folder[0], (object) null))), (Exception) null);
+            onLoadComplete(new[] { timeline }.ToDictionary<Timeline, Timeline, DayViewLoadResult?>(a => a, a => new DayViewLoadResult(googleCalendarImporter.GetEvents(((GoogleCalendarTimeline) a).TimelineKey, () => timelineEntityFactory.Create<Group>(timeline), () => timelineEntityFactory.Create<Activity>(timeline), ((GoogleCalendarTimeline) a).CalendarsToShow, fromLocalTime, toLocalTime), new Folder[0], null)), null);
           }
           catch (Exception ex)
           {
             // A failed timeline is reported with a null result and its exception; the loop then
             // moves to the next timeline.
-            onLoadComplete(new Timeline[1]
-            {
-              timeline
-            }.ToDictionary<Timeline, Timeline, DayViewLoadResult?>((Func<Timeline, Timeline>) (a => a), (Func<Timeline, DayViewLoadResult?>) (a => (DayViewLoadResult?) null)), ex);
+            onLoadComplete(new[] { timeline }.ToDictionary<Timeline, Timeline, DayViewLoadResult?>(a => a, a => null), ex);
           }
         }
       }
@@ -69,8 +61,8 @@ public class GoogleCalendarDayViewLoader : IDayViewLoader
       {
         // Failure outside a single timeline's load reports null for every timeline, including ones
         // that may already have been reported.
-        onLoadComplete(timelinesWithTimestamps.Keys.ToDictionary<Timeline, Timeline, DayViewLoadResult?>((Func<Timeline, Timeline>) (a => a), (Func<Timeline, DayViewLoadResult?>) (a => (DayViewLoadResult?) null)), ex);
+        onLoadComplete(timelinesWithTimestamps.Keys.ToDictionary<Timeline, Timeline, DayViewLoadResult?>(a => a, a => null), ex);
       }
-    }));
+    });
   }
 }

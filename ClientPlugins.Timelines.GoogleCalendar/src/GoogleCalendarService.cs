@@ -11,7 +11,6 @@ using Google.Apis.Calendar.v3;
 using Google.Apis.Calendar.v3.Data;
 using Google.Apis.Services;
 using Google.Apis.Util.Store;
-using Color = System.Drawing.Color;
 using DwColor = System.Drawing.Color;
 using MwColor = System.Windows.Media.Color;
 
@@ -63,14 +62,10 @@ public class GoogleCalendarService
         ClientId = clientId,
         ClientSecret = clientSecret
       };
-      var scopes = new string[1]
-      {
-        CalendarService.Scope.CalendarReadonly
-      };
+      var scopes = new[] { CalendarService.Scope.CalendarReadonly };
       // AuthorizeAsync caches the token in fileDataStore under timelineKey, so each timeline keeps
       // its own sign-in and the browser prompt appears only when no stored token exists.
-      var task = GoogleWebAuthorizationBroker.AuthorizeAsync(clientSecrets, scopes, timelineKey, cancellationToken, fileDataStore).ConfigureAwait(continueOnCapturedContext: false);
-      return await task;
+      return await GoogleWebAuthorizationBroker.AuthorizeAsync(clientSecrets, scopes, timelineKey, cancellationToken, fileDataStore).ConfigureAwait(continueOnCapturedContext: false);
     }
     catch (ArgumentException)
     {
@@ -102,9 +97,9 @@ public class GoogleCalendarService
     using CalendarService service = new CalendarService(initializer);
     // Only the first page of the calendar list is read, so calendars on later pages are not
     // considered.
-    IEnumerable<CalendarListEntry> enumerable = (await service.CalendarList.List().ExecuteAsync()).Items.Where(a => calendarIds == null || calendarIds.Contains(a.Id));
+    IEnumerable<CalendarListEntry> calendars = (await service.CalendarList.List().ExecuteAsync()).Items.Where(a => calendarIds == null || calendarIds.Contains(a.Id));
     List<CalendarGroup> calendarGroups = new List<CalendarGroup>();
-    foreach (CalendarListEntry calendar in enumerable)
+    foreach (CalendarListEntry calendar in calendars)
     {
       // Each calendar's events are fetched in turn, not in parallel, sharing one service and
       // credential.
@@ -142,7 +137,7 @@ public class GoogleCalendarService
     using CalendarService service = new CalendarService(initializer);
     CalendarList items = await service.CalendarList.List().ExecuteAsync();
     // Calendars are listed unchecked; selection is left to the user.
-    IEnumerable<GoogleCalendarListItem> enumerable = items.Items.Select(i => new GoogleCalendarListItem
+    IEnumerable<GoogleCalendarListItem> calendarListItems = items.Items.Select(i => new GoogleCalendarListItem
     {
       IsChecked = false,
       Summary = i.Summary,
@@ -150,7 +145,7 @@ public class GoogleCalendarService
       Description = i.Description,
       BackgroundColor = new System.Windows.Media.SolidColorBrush(ConvertToMediaColor(i.BackgroundColor.ToArgb()))
     });
-    return enumerable.ToArray();
+    return calendarListItems.ToArray();
   }
 
   /// <summary>
@@ -159,7 +154,7 @@ public class GoogleCalendarService
   /// </summary>
   private MwColor ConvertToMediaColor(int colorCode)
   {
-    System.Drawing.Color color = System.Drawing.Color.FromArgb(colorCode);
+    DwColor color = DwColor.FromArgb(colorCode);
     return MwColor.FromArgb(color.A, color.R, color.G, color.B);
   }
 }

@@ -128,9 +128,9 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
         {
             base.OnViewLoaded(isReloaded);
 
-            var editedTimeline = State.EditedTimeline == null;
+            var isNewTimeline = State.EditedTimeline == null;
 
-            if (!editedTimeline)
+            if (!isNewTimeline)
             {
                 Title = string.IsNullOrEmpty(State.EditedTimeline?.DisplayName)
                     ? Translation.Current["GoogleCalendar.GoogleCalendarTimelineFeedName"]
@@ -146,7 +146,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
             }
 
             // Sign-in is offered only for a new timeline; an edited one reuses its stored key.
-            AuthorizeCommand.CanExecute = editedTimeline;
+            AuthorizeCommand.CanExecute = isNewTimeline;
         }
 
         private async void OnAuthorize()
