@@ -18,16 +18,16 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
     {
         private readonly ITimelineEntityFactory _timelineEntityFactory;
         private readonly Office365Credentials _credentials;
-        private readonly Office365CalendarService _office365CalenderService;
-        private readonly IPE _iIpe;
+        private readonly Office365CalendarService _office365CalendarService;
+        private readonly IPE _ipe;
         private readonly GlobalAppSettings _globalAppSettings;
 
-        public ExchangeCalendarActivityFetcher(ITimelineEntityFactory timelineEntityFactory, Office365Credentials credentials, Office365CalendarService office365CalenderService, IPE iIpe, GlobalAppSettings globalAppSettings)
+        public ExchangeCalendarActivityFetcher(ITimelineEntityFactory timelineEntityFactory, Office365Credentials credentials, Office365CalendarService office365CalendarService, IPE ipe, GlobalAppSettings globalAppSettings)
         {
             _timelineEntityFactory = timelineEntityFactory;
             _credentials = credentials;
-            _office365CalenderService = office365CalenderService;
-            _iIpe = iIpe;
+            _office365CalendarService = office365CalendarService;
+            _ipe = ipe;
             _globalAppSettings = globalAppSettings;
         }
 
@@ -36,7 +36,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             // The query and matchAdditionalData arguments are not passed on; the service always
             // receives an empty string, so every event in the range is returned. Results are
             // sorted by EndTime before being yielded.
-            foreach (var exchangeEvent in _office365CalenderService.GetCalendarEvents(timeline, () => _timelineEntityFactory.Create<Group>(timeline), () => _timelineEntityFactory.Create<Activity>(timeline), _credentials, startDate, endDate, string.Empty, _iIpe, _globalAppSettings).OrderBy(a => a.EndTime))
+            foreach (var exchangeEvent in _office365CalendarService.GetCalendarEvents(timeline, () => _timelineEntityFactory.Create<Group>(timeline), () => _timelineEntityFactory.Create<Activity>(timeline), _credentials, startDate, endDate, string.Empty, _ipe, _globalAppSettings).OrderBy(a => a.EndTime))
             {
                 // Sorting forces the whole list to be fetched on the first MoveNext, so
                 // enumeration cost is paid up front.

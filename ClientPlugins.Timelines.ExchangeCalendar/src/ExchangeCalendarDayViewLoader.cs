@@ -18,16 +18,16 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
     {
         private readonly ITimelineEntityFactory _timelineEntityFactory;
         private readonly Office365Credentials _credentials;
-        private readonly Office365CalendarService _office365CalenderService;
-        private readonly IPE _iIpe;
+        private readonly Office365CalendarService _office365CalendarService;
+        private readonly IPE _ipe;
         private readonly GlobalAppSettings _globalAppSettings;
 
-        public ExchangeCalendarDayViewLoader(ITimelineEntityFactory timelineEntityFactory, Office365Credentials credentials, Office365CalendarService office365CalenderService, IPE iIpe, GlobalAppSettings globalAppSettings)
+        public ExchangeCalendarDayViewLoader(ITimelineEntityFactory timelineEntityFactory, Office365Credentials credentials, Office365CalendarService office365CalendarService, IPE ipe, GlobalAppSettings globalAppSettings)
         {
             _timelineEntityFactory = timelineEntityFactory;
             _credentials = credentials;
-            _office365CalenderService = office365CalenderService;
-            _iIpe = iIpe;
+            _office365CalendarService = office365CalendarService;
+            _ipe = ipe;
             _globalAppSettings = globalAppSettings;
         }
 
@@ -53,7 +53,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
                     {
                         // Both bounds are rounded to the start of their day, so a range within one day
                         // gives equal start and end values.
-                        var activities = _office365CalenderService.GetCalendarEvents(timeline, () => _timelineEntityFactory.Create<Group>(timeline), () => _timelineEntityFactory.Create<Activity>(timeline), _credentials, (int) TimeHelper.ToStartTime(fromLocalTime.AsDayId()), (int) TimeHelper.ToStartTime(toLocalTime.AsDayId()), string.Empty, _iIpe, _globalAppSettings);
+                        var activities = _office365CalendarService.GetCalendarEvents(timeline, () => _timelineEntityFactory.Create<Group>(timeline), () => _timelineEntityFactory.Create<Activity>(timeline), _credentials, (int) TimeHelper.ToStartTime(fromLocalTime.AsDayId()), (int) TimeHelper.ToStartTime(toLocalTime.AsDayId()), string.Empty, _ipe, _globalAppSettings);
                         if (activities == null || activities.Count == 0)
                         {
                             // A null or empty result reports null for the timeline rather than an

@@ -22,7 +22,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 			Func<Activity> getNewActivity,
 			DateTime from,
 			DateTime to,
-			Office365CalendarService office365CalenderService,
+			Office365CalendarService office365CalendarService,
 			Func<string, string> decryptPassword,
 			TimeSpan dayStartShift)
 		{
@@ -42,7 +42,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 			{
 				// Blocks on the async call with .Result, so any failure surfaces as an
 				// AggregateException.
-				var items = office365CalenderService.GetCalendarItems(
+				var items = office365CalendarService.GetCalendarItems(
 					from,
 					to,
 					timeline).Result;

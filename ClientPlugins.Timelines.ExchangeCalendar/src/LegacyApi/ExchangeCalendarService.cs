@@ -53,27 +53,27 @@ public class ExchangeCalendarService
 
     private static IEnumerable<Exchange365WS.CalendarItemType> GetCalendarItemsInternal(Exchange365WS.ExchangeServicePortTypeClient exchangeService, Exchange365WS.CalendarViewType calendarView)
     {
-        var findItemType1 = new Exchange365WS.FindItemType();
+        var findItem = new Exchange365WS.FindItemType();
 
         var itemResponseShapeType = new Exchange365WS.ItemResponseShapeType
         {
             BaseShape = Exchange365WS.DefaultShapeNamesType.Default,
         };
-        findItemType1.ItemShape = itemResponseShapeType;
+        findItem.ItemShape = itemResponseShapeType;
 
-        findItemType1.ParentFolderIds = new[] { new Exchange365WS.DistinguishedFolderIdType() };
-        ((Exchange365WS.DistinguishedFolderIdType)findItemType1.ParentFolderIds[0]).Id =
+        findItem.ParentFolderIds = new[] { new Exchange365WS.DistinguishedFolderIdType() };
+        ((Exchange365WS.DistinguishedFolderIdType)findItem.ParentFolderIds[0]).Id =
             Exchange365WS.DistinguishedFolderIdNameType.calendar;
 
         // Shallow returns only items directly in the calendar folder, not in subfolders.
-        findItemType1.Traversal = Exchange365WS.ItemQueryTraversalType.Shallow;
-        findItemType1.Item = calendarView;
+        findItem.Traversal = Exchange365WS.ItemQueryTraversalType.Shallow;
+        findItem.Item = calendarView;
 
-        var itemResponse = exchangeService.FindItem(new Exchange365WS.FindItemRequest(null, null, null, null, Exchange365WS.DateTimePrecisionType.Seconds, null, findItemType1));
+        var itemResponse = exchangeService.FindItem(new Exchange365WS.FindItemRequest(null, null, null, null, Exchange365WS.DateTimePrecisionType.Seconds, null, findItem));
 
         // Only the first response message is checked. Any class other than Success throws, with
         // the server code and text.
-        if (itemResponse.FindItemResponse1.ResponseMessages.Items[0].ResponseClass != 0)
+        if (itemResponse.FindItemResponse1.ResponseMessages.Items[0].ResponseClass != Exchange365WS.ResponseClassType.Success)
         {
             throw new Exception($"{itemResponse.FindItemResponse1.ResponseMessages.Items[0].ResponseCode}: {itemResponse.FindItemResponse1.ResponseMessages.Items[0].MessageText}");
         }

@@ -119,16 +119,16 @@ public class AddExchangeCalendarSourceTimelineViewModel : WizardModel<TimelineEd
         ITimelineEntityFactory timelineEntityFactory,
         Office365Credentials credentials,
         Office365Authentication authentication,
-        Office365CalendarService office365CalenderService,
-        IPE iIpe,
+        Office365CalendarService office365CalendarService,
+        IPE ipe,
         GlobalAppSettings globalAppSettings)
     {
         this.timelineFactory = timelineFactory;
         this.timelineEntityFactory = timelineEntityFactory;
         this.credentials = credentials;
         this.authentication = authentication;
-        calendarService = office365CalenderService;
-        ipe = iIpe;
+        calendarService = office365CalendarService;
+        this.ipe = ipe;
         appSettings = globalAppSettings;
 
         Name = Translation.Current["ExchangeCalendar_ExchangeServerTitle"];
