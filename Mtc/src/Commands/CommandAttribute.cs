@@ -16,18 +16,18 @@ public class CommandAttribute : Attribute
         string info,
         string help,
         string name = null,
-        string restoringInfo = null,
+        string displayText = null,
         bool canCancel = false,
         bool useTemporaryDatabase = false,
-        Type[] configurationServices = null)
+        Type[] startupServices = null)
     {
         Info = info;
         Help = help;
         Name = name;
-        DisplayText = restoringInfo;
+        DisplayText = displayText;
         CanCancel = canCancel;
         UseTemporaryDatabase = useTemporaryDatabase;
-        StartupServices = configurationServices ?? [];
+        StartupServices = startupServices ?? [];
     }
 
     public string Info { get; }

@@ -16,7 +16,7 @@ namespace Mtc.Commands.Export;
     Info,
     Help,
     null,
-    restoringInfo: "Exporting...",
+    displayText: "Exporting...",
     true)]
 public class ExportCommand(
     MessageClient messageClient,

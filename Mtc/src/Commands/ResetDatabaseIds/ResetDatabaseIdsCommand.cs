@@ -14,10 +14,10 @@ namespace Mtc.Commands.ResetDatabaseIds;
     Info,
     Help,
     "resetdb",
-    restoringInfo: "Resetting database ids...",
+    displayText: "Resetting database ids...",
     true,
     true,
-    configurationServices: [
+    startupServices: [
         typeof(DatabaseInitializationService),
         typeof(DatabaseSettingsSourceStartupService),
     ])]
@@ -65,7 +65,7 @@ Example:  mtc resetdb";
         }
     }
 
-    public async Task<CommandResult> ExecuteAsync(ResetDatabaseIdsCommandArguments a, CancellationToken cancellationToken)
+    public async Task<CommandResult> ExecuteAsync(ResetDatabaseIdsCommandArguments arguments, CancellationToken cancellationToken)
     {
         if (await ResetDatabaseIdsAsync(cancellationToken).ConfigureAwait(false))
         {

@@ -20,8 +20,8 @@ namespace Mtc.Commands.Restore;
 [Command(
     Info,
     Help,
-    restoringInfo: "Restoring database...",
-    configurationServices: [
+    displayText: "Restoring database...",
+    startupServices: [
         typeof(ScreenshotStorageConfigurationService),
     ])]
 public class RestoreCommand(
