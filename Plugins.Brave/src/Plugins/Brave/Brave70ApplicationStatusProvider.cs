@@ -59,19 +59,19 @@ public class Brave70ApplicationStatusProvider : IApplicationStatusProvider
 
     private bool IsMainWindow(IntPtr windowHandle, string windowTitle)
     {
-        var processName = WindowHelpers.GetWindowText(windowHandle);
+        var windowText = WindowHelpers.GetWindowText(windowHandle);
 
-        if (processName == null)
+        if (windowText == null)
         {
             return false;
         }
 
-        if (!windowTitle.StartsWith(processName, StringComparison.OrdinalIgnoreCase))
+        if (!windowTitle.StartsWith(windowText, StringComparison.OrdinalIgnoreCase))
         {
             return windowTitle.EndsWith(" - Brave", StringComparison.OrdinalIgnoreCase);
         }
 
-        string suffix = windowTitle.Substring(processName.Length).Trim();
+        string suffix = windowTitle.Substring(windowText.Length).Trim();
         if (HasProfileName(windowHandle))
         {
             return suffix.EndsWith(" - Brave", StringComparison.OrdinalIgnoreCase);

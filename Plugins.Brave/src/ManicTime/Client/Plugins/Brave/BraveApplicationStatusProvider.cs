@@ -58,14 +58,14 @@ public class BraveApplicationStatusProvider : IApplicationStatusProvider
 
     private bool IsBraveMainDialog(IntPtr windowHandle, string windowTitle)
     {
-        string? processName = GetTitle(windowHandle);
+        string? windowText = GetTitle(windowHandle);
 
-        if (!windowTitle.StartsWith(processName, StringComparison.OrdinalIgnoreCase))
+        if (!windowTitle.StartsWith(windowText, StringComparison.OrdinalIgnoreCase))
         {
             return windowTitle.EndsWith(" - Brave", StringComparison.OrdinalIgnoreCase);
         }
 
-        string trim = windowTitle.Substring(processName.Length).Trim();
+        string trim = windowTitle.Substring(windowText.Length).Trim();
 
         var match = Regex.Match(trim, "^Brave \\(.*\\) - \\w+.*$");
 
