@@ -31,7 +31,7 @@ namespace Plugins.CustomTitle
             SetIsEnabled(setting);
             // Migration runs before the missing-file check, so a moved file is kept and defaults
             // are written only when nothing was moved.
-            CopyResourceFileToDataDir(Path.Combine(setting.DataDir(), Resource.BuiltinRulesFileName), _customTitleRetreiver.GetLocalRulesFilePath());
+            MoveOldRulesFile(Path.Combine(setting.DataDir(), Resource.BuiltinRulesFileName), _customTitleRetreiver.GetLocalRulesFilePath());
             CreateLocalRulesFileIfMissing(_customTitleRetreiver.GetLocalRulesFilePath());
 
             _observer = appSettings.SafeSubscribe(SetIsEnabled);
@@ -45,38 +45,34 @@ namespace Plugins.CustomTitle
             _jumpListRecentFileRetriever.SetIsEnabled(isEnabled);
         }
 
-        /// <summary>
-        /// Despite the names, dataDir is the old rules file path and userDir is the local rules
-        /// file path.
-        /// </summary>
-        private void CopyResourceFileToDataDir(string dataDir, string userDir)
+        private void MoveOldRulesFile(string oldRulesFilePath, string localRulesFilePath)
         {
             try
             {
-                if (File.Exists(dataDir))
+                if (File.Exists(oldRulesFilePath))
                 {
                     // An old file identical to the defaults holds no user edits, so it is deleted
                     // rather than moved.
-                    if (File.ReadAllText(dataDir) == Resource.Text)
+                    if (File.ReadAllText(oldRulesFilePath) == Resource.Text)
                     {
-                        File.Delete(dataDir);
+                        File.Delete(oldRulesFilePath);
                         return;
                     }
 
-                    if (File.Exists(userDir))
+                    if (File.Exists(localRulesFilePath))
                     {
                         // An existing local file is replaced only when it still equals the
                         // defaults; otherwise both files are left as they are.
-                        if (File.ReadAllText(userDir) == Resource.Text)
+                        if (File.ReadAllText(localRulesFilePath) == Resource.Text)
                         {
-                            File.Delete(userDir);
-                            File.Move(dataDir, userDir);
+                            File.Delete(localRulesFilePath);
+                            File.Move(oldRulesFilePath, localRulesFilePath);
                         }
                     }
                     else
                     {
-                        EnsureDirectoryExists(userDir);
-                        File.Move(dataDir, userDir);
+                        EnsureDirectoryExists(localRulesFilePath);
+                        File.Move(oldRulesFilePath, localRulesFilePath);
                     }
                 }
             }

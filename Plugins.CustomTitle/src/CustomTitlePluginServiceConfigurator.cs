@@ -18,14 +18,14 @@ namespace Plugins.CustomTitle
         {
             // One instance is shared by the service registration and the title retriever, so
             // enabling it in the plugin affects both.
-            var lastActiveFilePath = new JumpListRecentFileRetriever();
+            var jumpListRecentFileRetriever = new JumpListRecentFileRetriever();
 
-            services.AddSingleton(lastActiveFilePath);
+            services.AddSingleton(jumpListRecentFileRetriever);
             CustomTitleRetreiver? retreiver;
             // The same retriever is registered under the interface and its concrete type, so both
             // resolve to one instance.
             services.AddSingleton<IDocumentRetreiver>(
-                retreiver = new CustomTitleRetreiver(_pluginContext.AssemblyDir, _pluginContext.ContentDir, lastActiveFilePath));
+                retreiver = new CustomTitleRetreiver(_pluginContext.AssemblyDir, _pluginContext.ContentDir, jumpListRecentFileRetriever));
 
             services.AddSingleton(retreiver);
         }

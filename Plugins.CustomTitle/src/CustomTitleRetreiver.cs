@@ -120,9 +120,9 @@ namespace Plugins.CustomTitle
                     // Extract GroupName
                     if (rule.GroupReplacement != null)
                     {
-                        if (TryGetNameMatch(application.WindowTitle, rule.GroupPattern, rule.GroupReplacement, out String? dgn))
+                        if (TryGetNameMatch(application.WindowTitle, rule.GroupPattern, rule.GroupReplacement, out String? groupName))
                         {
-                            documentGroupNameValue = dgn;
+                            documentGroupNameValue = groupName;
                         }
                         else
                         {
@@ -155,9 +155,9 @@ namespace Plugins.CustomTitle
                     {
                         if (rule.NameReplacement != null)
                         {
-                            if (TryGetNameMatch(application.WindowTitle, rule.NamePattern, rule.NameReplacement, out String? dn))
+                            if (TryGetNameMatch(application.WindowTitle, rule.NamePattern, rule.NameReplacement, out String? documentName))
                             {
-                                documentNameValue = dn;
+                                documentNameValue = documentName;
                             }
                             else
                             {
@@ -242,23 +242,23 @@ namespace Plugins.CustomTitle
 
         /// <summary>
         /// Succeeds when the pattern matched at least once. The result is the whole title with
-        /// every match replaced by MatchPattern, and unmatched text kept; e.g. title "a - b",
+        /// every match replaced by the replacement, and unmatched text kept; e.g. title "a - b",
         /// pattern "(.*) - .*", replacement "$1" gives "a".
         /// </summary>
-        private bool TryGetNameMatch(string windowTitle, string Pattern, string MatchPattern, out string? nameMatch)
+        private bool TryGetNameMatch(string windowTitle, string pattern, string replacement, out string? nameMatch)
         {
-            int grp = 0;
+            int matchCount = 0;
             string matchEvaluatorMethod(Match m)
             {
                 // Counts matches, since Regex.Replace itself does not report whether anything was
                 // replaced.
-                grp++;
-                return m.Result(MatchPattern);
+                matchCount++;
+                return m.Result(replacement);
             }
 
-            nameMatch = Regex.Replace(windowTitle, Pattern, matchEvaluatorMethod);
+            nameMatch = Regex.Replace(windowTitle, pattern, matchEvaluatorMethod);
 
-            return grp > 0;
+            return matchCount > 0;
         }
 
         public void Dispose()

@@ -10,9 +10,9 @@ public partial class JumpListRecentFileRetriever
     /// </summary>
     internal class RecentFileEntry
     {
-        public RecentFileEntry(string destListEntry, string appId, DateTime date)
+        public RecentFileEntry(string filePath, string appId, DateTime date)
         {
-            FilePath = destListEntry;
+            FilePath = filePath;
             AppId = appId;
             LastAccess = date;
         }

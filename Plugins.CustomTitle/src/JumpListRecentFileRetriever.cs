@@ -81,27 +81,27 @@ public partial class JumpListRecentFileRetriever
     }
 
     /// <summary>
-    /// Retrieve the most recent file for this <paramref name="processName"/>
+    /// Retrieve the most recent file for this <paramref name="documentName"/>
     /// </summary>
-    private (string? appId, string? path, DateTimeOffset? modified) GetMostRecentFileAny(string processName)
+    private (string? appId, string? path, DateTimeOffset? modified) GetMostRecentFileAny(string documentName)
     {
         EnsureFreshCacheByDate(null);
 
-        return GetMostRecentFile(processName, [.._automaticDestinationCache.Values]);
+        return GetMostRecentFile(documentName, [.._automaticDestinationCache.Values]);
     }
 
     private (string? appId, string? path, DateTimeOffset? modified) GetMostRecent(
-        AutomaticDestinationWithTimestamp specificAutomaticDestination, string processName)
+        AutomaticDestinationWithTimestamp specificAutomaticDestination, string documentName)
     {
         EnsureFreshCacheByDate(specificAutomaticDestination);
 
         (string? appId, string? path, DateTimeOffset? modified) result =
-            GetMostRecentFile(processName, specificAutomaticDestination);
+            GetMostRecentFile(documentName, specificAutomaticDestination);
 
         // Falls back to searching all cached jumplists when the specific one yields no match for
-        // the process name.
+        // the document name.
         return result.IsNull()
-            ? GetMostRecentFileAny(processName)
+            ? GetMostRecentFileAny(documentName)
             : result;
     }
 
@@ -115,19 +115,17 @@ public partial class JumpListRecentFileRetriever
     }
 
     /// <summary>
-    /// Retrieve the most recent file for <paramref name="processName"/> in the array of
+    /// Retrieve the most recent file for <paramref name="documentName"/> in the array of
     /// <see cref="AutomaticDestinationWithTimestamp"/>
     /// </summary>
-    private (string? appId, string? path, DateTimeOffset? modified) GetMostRecentFile(string processName,
+    private (string? appId, string? path, DateTimeOffset? modified) GetMostRecentFile(string documentName,
         params AutomaticDestinationWithTimestamp[] fromAutomaticDestinations)
     {
-        AutomaticDestinationWithTimestamp[] fromAutomaticDestinations1 = fromAutomaticDestinations;
-
-        var mostRecent = fromAutomaticDestinations1
+        var mostRecent = fromAutomaticDestinations
             .SelectMany(automaticDestination =>
                 automaticDestination.AutomaticDestination.DestListEntries.Select(recentFile => new
                 { recentFile, automaticDestination.AutomaticDestination.AppId.AppId }))
-            .Where(x => x.recentFile.Path.Contains(processName, StringComparison.OrdinalIgnoreCase))
+            .Where(x => x.recentFile.Path.Contains(documentName, StringComparison.OrdinalIgnoreCase))
             .Select(x =>
             {
                 try
@@ -150,27 +148,27 @@ public partial class JumpListRecentFileRetriever
             .OrderByDescending(x => x!.modified)
             .ToArray()
             // The file itself, or a file directly in a folder of that name.
-            .FirstOrDefault(x => IsDirectChildPath(x!.name, processName) || IsDirectChildPath(x.folder + @"\" + x.name, processName));
+            .FirstOrDefault(x => IsDirectChildPath(x!.name, documentName) || IsDirectChildPath(x.folder + @"\" + x.name, documentName));
 
         return (mostRecent?.AppId, mostRecent?.path, mostRecent?.modified);
     }
 
-    internal static bool IsDirectChildPath(string? processPath, string processName)
+    internal static bool IsDirectChildPath(string? path, string documentName)
     {
-        if (string.IsNullOrEmpty(processPath))
+        if (string.IsNullOrEmpty(path))
         {
             return false;
         }
 
-        if (!processPath.StartsWith(processName, StringComparison.OrdinalIgnoreCase))
+        if (!path.StartsWith(documentName, StringComparison.OrdinalIgnoreCase))
         {
             return false;
         }
 
-        // Remainder after the process name, e.g. for "app" the name "app\x.txt" gives "\x.txt",
+        // Remainder after the document name, e.g. for "app" the name "app\x.txt" gives "\x.txt",
         // which has one backslash and counts as a direct child; "app\a\x.txt" has two and does
         // not. An exact match leaves an empty remainder and also counts.
-        string appendix = processPath[processName.Length..];
+        string appendix = path[documentName.Length..];
         return (appendix.StartsWith(@"\") && appendix.LastIndexOf('\\') == appendix.IndexOf('\\')) || appendix == string.Empty;
     }
 
